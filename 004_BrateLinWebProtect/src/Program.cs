@@ -194,6 +194,7 @@ namespace BrateLin.WebProtect
             // is bound.
             var proxy = new DnsProxy(matcher, IPAddress.Parse(upstream));
             proxy.SafeSearchEnabled = safeSearch;
+            proxy.FilteringReady = true; // the lists are loaded before the proxy is made
             Console.WriteLine("[INIT] SafeSearch: " + (safeSearch ? "ON" : "off"));
 
             proxy.OnBlock += (host, who, cat) =>

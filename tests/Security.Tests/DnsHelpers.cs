@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>Tests that bind port 53 run one at a time, inside the network namespace the README command makes.</summary>
+    [CollectionDefinition("dns", DisableParallelization = true)]
+    public class DnsCollection : ICollectionFixture<Upstream> { }
+
+    /// <summary>dnsmasq on 127.0.0.2:53 as the upstream resolver, with a few fixed answers.</summary>
+    public sealed class Upstream : IDisposable
+    {
+        private readonly Process _p;
+        public Upstream()
+        {
+            string conf = Path.Combine(Path.GetTempPath(), "sec-tests-dnsmasq.conf");
+            File.WriteAllText(conf, "no-resolv\nno-hosts\nlisten-address=127.0.0.2\nbind-interfaces\nport=53\n"
+                + "address=/good.test/192.0.2.10\naddress=/ok.ads.example/192.0.2.11\naddress=/www.google.com/192.0.2.99\n"
+                + "cname=alias.test,bad.test\naddress=/bad.test/192.0.2.66\n");
+            _p = Process.Start(new ProcessStartInfo("dnsmasq", "-k -C " + conf) { UseShellExecute = false });
+            Thread.Sleep(500);
+        }
+        public void Dispose() { try { _p.Kill(); } catch { } }
+    }
+
+    public static class Dns
+    {
+        public static byte[] Query(string name, ushort type)
+        {
+            var ms = new MemoryStream();
+            ms.Write(new byte[] { 0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 12);
+            foreach (string l in name.Split('.')) { ms.WriteByte((byte)l.Length); ms.Write(Encoding.ASCII.GetBytes(l), 0, l.Length); }
+            ms.Write(new byte[] { 0, (byte)(type >> 8), (byte)type, 0, 1 }, 0, 5);
+            return ms.ToArray();
+        }
+
+        public static byte[] Udp(string name, ushort type = 1)
+        {
+            using (var u = new UdpClient())
+            {
+                u.Client.ReceiveTimeout = 5000;
+                var q = Query(name, type);
+                u.Send(q, q.Length, new IPEndPoint(IPAddress.Loopback, 53));
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                return u.Receive(ref from);
+            }
+        }
+
+        public static byte[] Tcp(string name, ushort type = 1)
+        {
+            using (var c = new TcpClient("127.0.0.1", 53))
+            using (var s = c.GetStream())
+            {
+                var q = Query(name, type);
+                s.Write(new[] { (byte)(q.Length >> 8), (byte)q.Length }, 0, 2);
+                s.Write(q, 0, q.Length);
+                var len = new byte[2]; s.Read(len, 0, 2);
+                var r = new byte[(len[0] << 8) | len[1]];
+                for (int off = 0; off < r.Length;) off += s.Read(r, off, r.Length - off);
+                return r;
+            }
+        }
+
+        public static int Rcode(byte[] r) { return r[3] & 0x0F; }
+        public static int Answers(byte[] r) { return (r[6] << 8) | r[7]; }
+        /// <summary>The last A record's address (answers come last: no authority or additional records here).</summary>
+        public static string LastA(byte[] r) { return Answers(r) == 0 ? null : new IPAddress(new[] { r[r.Length - 4], r[r.Length - 3], r[r.Length - 2], r[r.Length - 1] }).ToString(); }
+    }
+
+    public static class Run
+    {
+        public static string Dir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        public static ProcessStartInfo Mono(string exe, string args)
+        {
+            return new ProcessStartInfo("mono", Path.Combine(Dir, exe) + " " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Dir };
+        }
+
+        /// <summary>Runs the program to its end; returns exit code and output.</summary>
+        public static Tuple<int, string> Exe(string exe, string args, Action<ProcessStartInfo> env = null)
+        {
+            var psi = Mono(exe, args);
+            if (env != null) env(psi);
+            using (var p = Process.Start(psi))
+            {
+                string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return Tuple.Create(p.ExitCode, o);
+            }
+        }
+    }
+}
