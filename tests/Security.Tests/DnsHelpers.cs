@@ -83,6 +83,36 @@ namespace Security.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Dir };
         }
 
+        public static string Stubs()
+        {
+            var d = new DirectoryInfo(Dir);
+            while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
+            return Path.Combine(d.FullName, "stubs");
+        }
+
+        public static Process Python(string args)
+        {
+            var p = Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false, RedirectStandardError = true });
+            Thread.Sleep(700);
+            return p;
+        }
+
+        /// <summary>The cloud stand-in on 127.0.0.3:18080 answering from the given list; dataDir's cloud-baseurl.txt points at it.</summary>
+        public static Process Cloud(string dataDir, string list)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "sec-cloud-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(path, list);
+            Directory.CreateDirectory(dataDir);
+            File.WriteAllText(Path.Combine(dataDir, "cloud-baseurl.txt"), "http://127.0.0.3:18080\n");
+            return Python(Path.Combine(Stubs(), "cloud-reputation.py") + " 127.0.0.3 18080 " + path);
+        }
+
+        public static bool Until(Func<bool> cond, int seconds = 15)
+        {
+            for (int i = 0; i < seconds * 10; i++) { if (cond()) return true; Thread.Sleep(100); }
+            return cond();
+        }
+
         /// <summary>Runs the program to its end; returns exit code and output.</summary>
         public static Tuple<int, string> Exe(string exe, string args, Action<ProcessStartInfo> env = null)
         {

@@ -131,13 +131,6 @@ namespace Security.Tests
 
     public class WebProtectResetDnsTests
     {
-        internal static string Stubs()
-        {
-            var d = new DirectoryInfo(Run.Dir);
-            while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
-            return Path.Combine(d.FullName, "stubs");
-        }
-
         [Fact]
         public void Reset_dns_restores_the_captured_adapter_dns_and_reverts_doh_policies()
         {
@@ -145,7 +138,7 @@ namespace Security.Tests
             File.WriteAllText(state, "Ethernet\t10.1.1.1\tstatic\t10.9.9.9,10.9.9.8\nWi-Fi 2\t10.2.2.2\tdhcp\t\n");
             string data = Path.Combine(Path.GetTempPath(), "sec-wp-" + Guid.NewGuid().ToString("N"));
             string oldPath = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Stubs() + ":" + oldPath);
+            Environment.SetEnvironmentVariable("PATH", Run.Stubs() + ":" + oldPath);
             Environment.SetEnvironmentVariable("NETSH_STATE", state);
             try
             {
@@ -157,7 +150,7 @@ namespace Security.Tests
                 // A second capture while pinned keeps the saved DNS.
                 DnsSwitch.CaptureUpstream(data, _ => { });
 
-                var r = Run.Exe("BrateLinWebProtect.exe", "--reset-dns", p => { p.EnvironmentVariables["PATH"] = Stubs() + ":" + oldPath; p.EnvironmentVariables["NETSH_STATE"] = state; });
+                var r = Run.Exe("BrateLinWebProtect.exe", "--reset-dns", p => { p.EnvironmentVariables["PATH"] = Run.Stubs() + ":" + oldPath; p.EnvironmentVariables["NETSH_STATE"] = state; });
                 Assert.Equal(0, r.Item1);
                 Assert.Equal(new[] { "Ethernet\t10.1.1.1\tstatic\t10.9.9.9,10.9.9.8", "Wi-Fi 2\t10.2.2.2\tdhcp\t" }, File.ReadAllLines(state));
                 using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome"))

@@ -14,19 +14,6 @@ namespace Security.Tests
         internal static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRATELIN", "WebProtect");
         private static readonly string QLog = Path.Combine(Path.GetDirectoryName(Data), "quarantine", "quarantine_log.jsonl");
 
-        private static Process Python(string args)
-        {
-            var p = Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false, RedirectStandardError = true });
-            Thread.Sleep(700);
-            return p;
-        }
-
-        private static bool Until(Func<bool> cond, int seconds = 15)
-        {
-            for (int i = 0; i < seconds * 10; i++) { if (cond()) return true; Thread.Sleep(100); }
-            return cond();
-        }
-
         private static string State(string state) { return File.ReadAllText(state); }
 
         [Fact]
@@ -41,19 +28,19 @@ namespace Security.Tests
             string state = Path.Combine(Path.GetTempPath(), "sec-netsh-" + Guid.NewGuid().ToString("N"));
             File.WriteAllText(state, "Ethernet\t127.0.0.2\tdhcp\t\n");
             var psi = new ProcessStartInfo("mono-service", "-l:" + state + ".lock -d:" + Run.Dir + " BrateLinWebProtect.exe --service") { UseShellExecute = false };
-            psi.EnvironmentVariables["PATH"] = WebProtectResetDnsTests.Stubs() + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["PATH"] = Run.Stubs() + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["NETSH_STATE"] = state;
             Process.Start(psi).WaitForExit();
             try
             {
                 // Enabled: upstream captured from the adapter, adapter pointed at the filter, blocks logged and signalled.
-                Assert.True(Until(() => State(state).Contains("static\t127.0.0.1")));
+                Assert.True(Run.Until(() => State(state).Contains("static\t127.0.0.1")));
                 Assert.Equal("127.0.0.2", File.ReadAllText(Path.Combine(Data, "upstream-dns.txt")).Trim());
                 Assert.Equal(3, Dns.Rcode(Dns.Udp("x.bad.test")));
                 Assert.Equal("192.0.2.10", Dns.LastA(Dns.Udp("good.test")));
                 // Basic edition: no SafeSearch.
                 Assert.Equal("192.0.2.99", Dns.LastA(Dns.Udp("www.google.com")));
-                Assert.True(Until(() => File.Exists(Path.Combine(Data, "webstats.json")) && File.ReadAllText(Path.Combine(Data, "stats.json")).Contains("\"blocked\":1")));
+                Assert.True(Run.Until(() => File.Exists(Path.Combine(Data, "webstats.json")) && File.ReadAllText(Path.Combine(Data, "stats.json")).Contains("\"blocked\":1")));
                 Assert.Contains("\"malware\":1", File.ReadAllText(Path.Combine(Data, "webstats.json")));
                 Assert.Contains("\"cat\":\"malware\",\"host\":\"x.bad.test\"", File.ReadAllText(Path.Combine(Data, "activity.jsonl")));
                 Assert.Contains("{\"type\":\"web-block\",\"cat\":\"malware\",\"host\":\"bad.test\"", File.ReadAllText(QLog));
@@ -62,13 +49,13 @@ namespace Security.Tests
                 File.WriteAllText(Path.Combine(Data, "blocklists", "blocklist.txt"), "custom.test\n");
                 File.WriteAllText(Path.Combine(Data, "web-full.flag"), "");
                 File.WriteAllText(Path.Combine(Data, "reload.flag"), "");
-                Assert.True(Until(() => !File.Exists(Path.Combine(Data, "reload.flag"))));
-                Assert.True(Until(() => { try { return Dns.Rcode(Dns.Udp("custom.test")) == 3; } catch { return false; } }));
+                Assert.True(Run.Until(() => !File.Exists(Path.Combine(Data, "reload.flag"))));
+                Assert.True(Run.Until(() => { try { return Dns.Rcode(Dns.Udp("custom.test")) == 3; } catch { return false; } }));
                 Assert.Equal("216.239.38.120", Dns.LastA(Dns.Udp("www.google.com")));
 
                 // Disabled: DNS restored, filtering stops.
                 File.Delete(Path.Combine(Data, "enabled.flag"));
-                Assert.True(Until(() => State(state) == "Ethernet\t127.0.0.2\tdhcp\t\n"));
+                Assert.True(Run.Until(() => State(state) == "Ethernet\t127.0.0.2\tdhcp\t\n"));
                 Assert.ThrowsAny<Exception>(() => Dns.Udp("good.test"));
             }
             finally
@@ -82,10 +69,7 @@ namespace Security.Tests
         public void Cloud_verdict_blocks_only_when_strict()
         {
             Directory.CreateDirectory(Data);
-            string list = Path.Combine(Path.GetTempPath(), "sec-cloud.txt");
-            File.WriteAllText(list, "phish.test phishing\n");
-            File.WriteAllText(Path.Combine(Data, "cloud-baseurl.txt"), "http://127.0.0.3:18080\n");
-            var cloud = Python(Path.Combine(WebProtectResetDnsTests.Stubs(), "cloud-reputation.py") + " 127.0.0.3 18080 " + list);
+            var cloud = Run.Cloud(Data, "phish.test phishing\n");
             try
             {
                 var lookup = new MisaTroDomainLookup(_ => { });
@@ -115,11 +99,11 @@ namespace Security.Tests
                 sha = string.Concat(h.ComputeHash(File.ReadAllBytes(Path.Combine(srv, "malware.txt"))).Select(b => b.ToString("x2")));
             File.WriteAllText(Path.Combine(srv, "manifest.json"), "{\"version\":\"7\",\"malware\":{\"sha256\":\"" + sha + "\"},\"ads\":{\"sha256\":\"" + new string('0', 64) + "\"}}");
             File.WriteAllText(Path.Combine(data, "webprotect-baseurl.txt"), "http://127.0.0.4:18081\n");
-            var http = Python("-m http.server 18081 --bind 127.0.0.4 --directory " + srv);
+            var http = Run.Python("-m http.server 18081 --bind 127.0.0.4 --directory " + srv);
             try
             {
                 new BlockListUpdater(data, _ => { }).CheckNow();
-                Assert.True(Until(() => File.Exists(Path.Combine(data, "reload.flag"))));
+                Assert.True(Run.Until(() => File.Exists(Path.Combine(data, "reload.flag"))));
                 Assert.Equal("bad.test\nworse.test\n", File.ReadAllText(Path.Combine(data, "blocklists", "malware.txt")));
                 Assert.Equal("ads.example\n", File.ReadAllText(Path.Combine(data, "blocklists", "ads.txt")));
                 Assert.Equal("7", File.ReadAllText(Path.Combine(data, "blocklists-version.txt")));
