@@ -18,7 +18,7 @@ namespace BrateLin.Engine
     // committed executable private or mapped region with the same engine.
     // This catches code injected straight into memory that the disk scanner
     // and the autorun resolver cannot see.
-    internal static class ProcessMemoryScanner
+    public static class ProcessMemoryScanner
     {
         /// <summary>
         /// A larger region is skipped whole rather than read in part, so code inside it is never

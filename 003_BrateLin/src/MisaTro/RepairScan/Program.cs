@@ -538,7 +538,7 @@ namespace MisaTro.RepairScan
                         string hcat = hit.Category ?? "PUP";
                         // Only act on high-confidence hits: confirmed-tier entries, or any hit whose
                         // target file the engine confirmed infected. Anything else is listed for review.
-                        if (confirmed || hit.Tier == BrateLin.Engine.RegDb.RegdbTier.Confirmed)
+                        if (confirmed || hit.Tier == BrateLin.Engine.RegDb.RegDbTier.High)
                         {
                             // The removal result decides whether the hit counts in _regRemoved and
                             // whether the list records it as removed or for review.
@@ -604,7 +604,7 @@ namespace MisaTro.RepairScan
                 using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
                 {
                     // Value signature: delete just the named value (e.g. an entry inside a Run key).
-                    if (sig.Type == BrateLin.Engine.RegDb.RegType.Value && !string.IsNullOrEmpty(sig.ValueName))
+                    if (sig.Type == BrateLin.Engine.RegDb.RegDbType.Registry && !string.IsNullOrEmpty(sig.ValueName))
                     {
                         using (var key = root.OpenSubKey(sig.Key, true))
                         {
