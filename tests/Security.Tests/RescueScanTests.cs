@@ -172,6 +172,28 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void A_file_that_cannot_be_deleted_now_is_vaulted_and_removed_at_reboot()
+        {
+            string d = Fresh(), pending = Path.Combine(d, "..", Path.GetFileName(d) + ".pending");
+            string locked = Path.Combine("/var/tmp", "sec-locked-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(locked);
+            string f = Path.Combine(locked, "in-use.bin");
+            File.WriteAllText(f, "EVIL_PAYLOAD");
+            Environment.SetEnvironmentVariable("KERNEL32_PENDING", pending);
+            Process.Start("chattr", "+i " + locked).WaitForExit();   // even root cannot delete in it now
+            try
+            {
+                var q = new Quarantine(Path.Combine(Data, "quarantine"));
+                string result;
+                Assert.NotNull(q.Apply(new ScanResult { FilePath = f, MalwareName = "Trojan.Test.A" }, "quarantine", "realtime", out result, null));
+                Assert.Equal("reboot-delete", result);
+                Assert.Equal(f + "\t", File.ReadAllText(pending).TrimEnd('\n'));
+                Assert.Contains("Trojan.Test.A", RebootFlag.Names());
+            }
+            finally { Process.Start("chattr", "-i " + locked).WaitForExit(); Directory.Delete(locked, true); }
+        }
+
+        [Fact]
         public void Log_action_keeps_the_file_and_delete_action_erases_it()
         {
             string d = Fresh();

@@ -67,8 +67,9 @@ namespace BrateLin.Engine
         /// <summary>
         /// Acts on a detection with one of BrateLinSettings.ThreatActions. Returns the vault path
         /// when a copy was kept, else null; result is "quarantined", "review" (ask: kept for the
-        /// user's decision), "deleted", "logged", or for a locked file "shadow-vaulted" (copied from a
-        /// shadow copy, removed at reboot), "reboot-delete" (removed at reboot) or "force-removed".
+        /// user's decision), "deleted", "logged", or for a file that is locked or cannot be deleted now
+        /// "shadow-vaulted" (copy read from a shadow copy), "reboot-delete" (removed at reboot) or
+        /// "force-removed" (deleted with no copy kept); "failed" when nothing took.
         /// killed names a process ended for it, if any.
         /// </summary>
         public string Apply(ScanResult r, string action, string source, out string result, string killed)
@@ -106,9 +107,10 @@ namespace BrateLin.Engine
                     }
                 }
                 bool erased = FileEraser.Erase(path, out reboot);
-                if (!locked && erased) result = action == "ask" ? "review" : "quarantined";
-                else if (vault != null && (erased || reboot)) result = erased ? "quarantined" : "shadow-vaulted";
-                else result = erased ? "force-removed" : reboot ? "reboot-delete" : "failed";
+                if (vault != null && !locked && erased) result = action == "ask" ? "review" : "quarantined";
+                else if (vault != null && locked && (erased || reboot)) result = "shadow-vaulted";
+                else if (erased) result = "force-removed";
+                else result = reboot ? "reboot-delete" : "failed";
             }
             if (reboot) RebootFlag.Set(malware);
             Record(id, malware, category, path, source, result, killed);
