@@ -1,9 +1,12 @@
-/* Stand-in for Windows kernel32.dll, the calls the engine makes: MoveFileExW. A delete or move
- * delayed until reboot is recorded, one "source<TAB>target" line (target empty for a delete), in
- * $KERNEL32_PENDING (default /var/lib/kernel32-stub/pending-renames), as Windows keeps them for
- * the next boot; without that flag the move or delete happens at once. Built by .ci/run into
- * libkernel32.so beside the exe. */
+/* Stand-in for Windows kernel32.dll, the calls the engine makes.
+ * MoveFileExW: a delete or move delayed until reboot is recorded, one "source<TAB>target" line
+ * (target empty for a delete), in $KERNEL32_PENDING (default /var/lib/kernel32-stub/pending-renames),
+ * as Windows keeps them for the next boot; without that flag the move or delete happens at once.
+ * OpenProcess, VirtualQueryEx, ReadProcessMemory, CloseHandle: a process handle is its pid and an
+ * open /proc/<pid>/mem; regions come from /proc/<pid>/maps (file-backed ones as MEM_IMAGE,
+ * anonymous ones as MEM_PRIVATE, gaps as MEM_FREE). Built by .ci/run into libkernel32.so beside the exe. */
 #include <errno.h>
+#include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -43,4 +46,88 @@ int MoveFileExW(const uint16_t *existing, const uint16_t *newName, uint32_t flag
     if (!newName) return unlink(from) == 0;
     if (!(flags & MOVEFILE_REPLACE_EXISTING) && access(to, F_OK) == 0) { errno = EEXIST; return 0; }
     return rename(from, to) == 0;
+}
+
+typedef struct { int pid, fd; } PROC;
+
+void *OpenProcess(uint32_t access, int inherit, int pid) {
+    (void)access; (void)inherit;
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%d/mem", pid);
+    int fd = open(path, O_RDONLY);
+    if (fd < 0) return NULL;
+    PROC *p = malloc(sizeof *p);
+    p->pid = pid; p->fd = fd;
+    return p;
+}
+
+int CloseHandle(void *h) {
+    PROC *p = h;
+    if (!p) return 0;
+    close(p->fd);
+    free(p);
+    return 1;
+}
+
+typedef struct {
+    uint64_t BaseAddress, AllocationBase;
+    uint32_t AllocationProtect, align1;
+    uint64_t RegionSize;
+    uint32_t State, Protect, Type, align2;
+} MBI;
+
+#define MEM_COMMIT 0x1000
+#define MEM_FREE 0x10000
+#define MEM_PRIVATE 0x20000
+#define MEM_IMAGE 0x1000000
+#define USER_END 0x800000000000ULL
+
+static uint32_t protect(const char *perm) {
+    int r = perm[0] == 'r', w = perm[1] == 'w', x = perm[2] == 'x';
+    if (x) return w ? 0x40 : r ? 0x20 : 0x10;   /* PAGE_EXECUTE_READWRITE / _READ / PAGE_EXECUTE */
+    if (w) return 0x04;                          /* PAGE_READWRITE */
+    return r ? 0x02 : 0x01;                      /* PAGE_READONLY / PAGE_NOACCESS */
+}
+
+size_t VirtualQueryEx(void *h, uint64_t addr, MBI *mbi, uint32_t len) {
+    PROC *p = h;
+    if (!p || !mbi || len < sizeof(MBI)) return 0;
+    char path[64], line[4096], perm[8];
+    snprintf(path, sizeof path, "/proc/%d/maps", p->pid);
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    size_t got = 0;
+    while (fgets(line, sizeof line, f)) {
+        unsigned long long start, end, off;
+        unsigned long inode;
+        if (sscanf(line, "%llx-%llx %7s %llx %*s %lu", &start, &end, perm, &off, &inode) != 5) continue;
+        if (end <= addr) continue;
+        if (start >= USER_END) break;   /* like Windows, nothing is reported past user space */
+        memset(mbi, 0, sizeof *mbi);
+        if (start > addr) {   /* addr lies in a gap before this mapping */
+            mbi->BaseAddress = mbi->AllocationBase = addr;
+            mbi->RegionSize = start - addr;
+            mbi->State = MEM_FREE; mbi->Protect = 0x01;
+        } else {
+            mbi->BaseAddress = mbi->AllocationBase = start;
+            mbi->RegionSize = end - start;
+            mbi->State = MEM_COMMIT;
+            mbi->AllocationProtect = mbi->Protect = protect(perm);
+            mbi->Type = inode != 0 ? MEM_IMAGE : MEM_PRIVATE;
+        }
+        got = sizeof(MBI);
+        break;
+    }
+    fclose(f);
+    return got;
+}
+
+int ReadProcessMemory(void *h, uint64_t base, void *buf, size_t size, size_t *read) {
+    PROC *p = h;
+    if (read) *read = 0;
+    if (!p) return 0;
+    ssize_t n = pread(p->fd, buf, size, (off_t)base);
+    if (n <= 0) return 0;
+    if (read) *read = (size_t)n;
+    return 1;
 }

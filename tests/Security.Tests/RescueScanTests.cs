@@ -121,6 +121,32 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void Memory_stage_kills_a_process_holding_a_signature_only_in_executable_memory()
+        {
+            string d = Fresh();
+            File.AppendAllText(Path.Combine(Data, "engine", "tiq.db"), "Backdoor.MemOnly\t4d454d5f4f4e4c595f534947\tbackdoor\n");
+            string helper = Path.Combine(d, "memhold");
+            Process.Start("gcc", "-O2 -o " + helper + " " + Path.Combine(Run.Stubs(), "..", "tests", "Security.Tests", "memhold.c")).WaitForExit();
+            Func<string, Process> hold = hex =>
+            {
+                var p = Process.Start(new ProcessStartInfo(helper, hex) { UseShellExecute = false, RedirectStandardOutput = true });
+                p.StandardOutput.ReadLine();
+                return p;
+            };
+            Process bad = hold("4d454d5f4f4e4c595f534947"), good = hold("434c45414e5f425954455321");
+            try
+            {
+                var r = Scan("--mem");
+                Assert.Contains("THREAT (in memory): Backdoor.MemOnly  memhold  " + helper, r.Item2);
+                Assert.True(bad.WaitForExit(5000));
+                Assert.False(good.HasExited);
+                Assert.Contains("\"path\":\"" + helper + "\",\"action\":\"killed-in-memory\"", File.ReadAllLines(Path.Combine(Data, "scan_history.jsonl")).Last());
+                Assert.True(File.Exists(helper));
+            }
+            finally { try { bad.Kill(); } catch { } try { good.Kill(); } catch { } }
+        }
+
+        [Fact]
         public void No_database_ends_with_exit_code_2()
         {
             Fresh(false);
