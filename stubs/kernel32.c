@@ -4,7 +4,10 @@
  * as Windows keeps them for the next boot; without that flag the move or delete happens at once.
  * OpenProcess, VirtualQueryEx, ReadProcessMemory, CloseHandle: a process handle is its pid and an
  * open /proc/<pid>/mem; regions come from /proc/<pid>/maps (file-backed ones as MEM_IMAGE,
- * anonymous ones as MEM_PRIVATE, gaps as MEM_FREE). Built by .ci/run into libkernel32.so beside the exe. */
+ * anonymous ones as MEM_PRIVATE, gaps as MEM_FREE).
+ * CreateToolhelp32Snapshot, Process32FirstW, Process32NextW: the process list with parent pids
+ * from /proc/<pid>/stat. Built by .ci/run into libkernel32.so beside the exe. */
+#include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
@@ -48,7 +51,9 @@ int MoveFileExW(const uint16_t *existing, const uint16_t *newName, uint32_t flag
     return rename(from, to) == 0;
 }
 
-typedef struct { int pid, fd; } PROC;
+/* Every handle starts with the pid (the psapi stand-in reads it) and its kind. */
+typedef struct { int pid, kind, fd; } PROC;
+enum { KIND_PROCESS = 1, KIND_SNAPSHOT = 2 };
 
 void *OpenProcess(uint32_t access, int inherit, int pid) {
     (void)access; (void)inherit;
@@ -57,14 +62,14 @@ void *OpenProcess(uint32_t access, int inherit, int pid) {
     int fd = open(path, O_RDONLY);
     if (fd < 0) return NULL;
     PROC *p = malloc(sizeof *p);
-    p->pid = pid; p->fd = fd;
+    p->pid = pid; p->kind = KIND_PROCESS; p->fd = fd;
     return p;
 }
 
 int CloseHandle(void *h) {
     PROC *p = h;
     if (!p) return 0;
-    close(p->fd);
+    if (p->kind == KIND_PROCESS) close(p->fd);
     free(p);
     return 1;
 }
@@ -131,3 +136,55 @@ int ReadProcessMemory(void *h, uint64_t base, void *buf, size_t size, size_t *re
     if (read) *read = (size_t)n;
     return 1;
 }
+
+typedef struct {
+    uint32_t dwSize, cntUsage, th32ProcessID;
+    uint64_t th32DefaultHeapID;
+    uint32_t th32ModuleID, cntThreads, th32ParentProcessID;
+    int32_t pcPriClassBase;
+    uint32_t dwFlags;
+    uint16_t szExeFile[260];
+} PROCESSENTRY32W;
+
+typedef struct { int pid, kind, next, count; struct { uint32_t pid, ppid; char comm[32]; } e[]; } SNAP;
+
+void *CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid) {
+    (void)flags; (void)pid;
+    int cap = 4096;
+    SNAP *s = calloc(1, sizeof(SNAP) + cap * sizeof(s->e[0]));
+    s->pid = -1; s->kind = KIND_SNAPSHOT;
+    DIR *d = opendir("/proc");
+    struct dirent *de;
+    while (d && (de = readdir(d)) && s->count < cap) {
+        if (de->d_name[0] < '0' || de->d_name[0] > '9') continue;
+        char path[300], buf[512];
+        snprintf(path, sizeof path, "/proc/%s/stat", de->d_name);
+        FILE *f = fopen(path, "r");
+        if (!f) continue;
+        size_t n = fread(buf, 1, sizeof buf - 1, f);
+        fclose(f);
+        buf[n] = 0;
+        char *open = strchr(buf, '('), *close = strrchr(buf, ')');
+        if (!open || !close) continue;
+        int i = s->count++;
+        s->e[i].pid = (uint32_t)atoi(buf);
+        snprintf(s->e[i].comm, sizeof s->e[i].comm, "%.*s", (int)(close - open - 1), open + 1);
+        s->e[i].ppid = (uint32_t)atoi(close + 4);   /* ") S ppid" */
+    }
+    if (d) closedir(d);
+    return s;
+}
+
+static int entry(SNAP *s, PROCESSENTRY32W *pe) {
+    if (!s || !pe || s->kind != KIND_SNAPSHOT || s->next >= s->count) return 0;
+    int i = s->next++;
+    memset(pe, 0, sizeof *pe);
+    pe->dwSize = sizeof *pe;
+    pe->th32ProcessID = s->e[i].pid;
+    pe->th32ParentProcessID = s->e[i].ppid;
+    for (int k = 0; s->e[i].comm[k] && k < 259; k++) pe->szExeFile[k] = (unsigned char)s->e[i].comm[k];
+    return 1;
+}
+
+int Process32FirstW(void *h, PROCESSENTRY32W *pe) { if (h) ((SNAP *)h)->next = 0; return entry(h, pe); }
+int Process32NextW(void *h, PROCESSENTRY32W *pe) { return entry(h, pe); }

@@ -51,22 +51,31 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Process_stage_kills_a_running_infected_program_and_quarantines_it()
+        public void Process_stage_kills_a_running_infected_program_with_its_children_and_quarantines_it()
         {
             string d = Fresh();
-            string evil = Path.Combine(d, "evilsleep");
-            File.WriteAllBytes(evil, File.ReadAllBytes("/bin/sleep").Concat(Encoding.ASCII.GetBytes("EVIL_PAYLOAD")).ToArray());
+            string evil = Path.Combine(d, "evilshell");
+            File.WriteAllBytes(evil, File.ReadAllBytes("/bin/bash").Concat(Encoding.ASCII.GetBytes("EVIL_PAYLOAD")).ToArray());
             Process.Start("chmod", "+x " + evil).WaitForExit();
-            var p = Process.Start(evil, "300");
+            var p = Process.Start(evil, "-c \"sleep 300; true\"");
+            string child = "";
+            Assert.True(Run.Until(() =>
+            {
+                var pg = Process.Start(new ProcessStartInfo("pgrep", "-P " + p.Id) { UseShellExecute = false, RedirectStandardOutput = true });
+                child = pg.StandardOutput.ReadToEnd().Trim();
+                return child.Length > 0;
+            }, 5));
             try
             {
                 var r = Scan("--process");
                 Assert.Contains("THREAT (running): Trojan.Test.A  " + evil, r.Item2);
                 Assert.Contains("Processes killed: 1.", r.Item2);
                 Assert.True(p.WaitForExit(5000));
+                // Gone, or a zombie waiting to be reaped.
+                Assert.True(Run.Until(() => { try { return File.ReadAllText("/proc/" + child + "/stat").Contains(") Z "); } catch { return true; } }, 5));
                 Assert.False(File.Exists(evil));
             }
-            finally { try { p.Kill(); } catch { } }
+            finally { try { p.Kill(); } catch { } Process.Start("kill", child).WaitForExit(); }
         }
 
         [Fact]
