@@ -116,17 +116,23 @@ namespace Security.Tests
             string d = Fresh();
             string sys = Path.Combine(d, "secdrv.sys");
             File.WriteAllText(sys, "EVIL_PAYLOAD");
-            const string key = @"SYSTEM\CurrentControlSet\Services\secdrv";
-            using (var k = Registry.LocalMachine.CreateSubKey(key))
-            { k.SetValue("Type", 1, RegistryValueKind.DWord); k.SetValue("Start", 1, RegistryValueKind.DWord); k.SetValue("ImagePath", sys); }
+            string sys2 = Path.Combine(d, "secdrv2.sys");
+            File.WriteAllText(sys2, "EVIL_PAYLOAD");
+            const string key = @"SYSTEM\CurrentControlSet\Services\secdrv", key2 = key + "2";
+            // A plain path, and the quoted native form with an environment variable.
+            foreach (var kv in new[] { Tuple.Create(key, sys), Tuple.Create(key2, "\"\\??\\%SECDRV_DIR%/secdrv2.sys\"") })
+                using (var k = Registry.LocalMachine.CreateSubKey(kv.Item1))
+                { k.SetValue("Type", 1, RegistryValueKind.DWord); k.SetValue("Start", 1, RegistryValueKind.DWord); k.SetValue("ImagePath", kv.Item2); }
             try
             {
-                var r = Scan("--drivers");
+                var r = Run.Exe("tqrpscan.exe", "--drivers", p => p.EnvironmentVariables["SECDRV_DIR"] = d);
                 Assert.Contains("THREAT (driver): Trojan.Test.A  secdrv -> " + sys, r.Item2);
+                Assert.Contains("THREAT (driver): Trojan.Test.A  secdrv2 -> " + sys2, r.Item2);
                 using (var k = Registry.LocalMachine.OpenSubKey(key)) Assert.Equal(4, k.GetValue("Start"));
+                using (var k = Registry.LocalMachine.OpenSubKey(key2)) Assert.Equal(4, k.GetValue("Start"));
                 Assert.False(File.Exists(sys));
             }
-            finally { Registry.LocalMachine.DeleteSubKeyTree(key, false); }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(key, false); Registry.LocalMachine.DeleteSubKeyTree(key2, false); }
         }
 
         [Fact]
