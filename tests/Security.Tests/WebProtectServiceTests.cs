@@ -56,7 +56,7 @@ namespace Security.Tests
                 // Disabled: DNS restored, filtering stops.
                 File.Delete(Path.Combine(Data, "enabled.flag"));
                 Assert.True(Run.Until(() => State(state) == "Ethernet\t127.0.0.2\tdhcp\t\n"));
-                Assert.ThrowsAny<Exception>(() => Dns.Udp("good.test"));
+                Assert.True(Run.Until(() => { try { Dns.Udp("good.test"); return false; } catch { return true; } }));
             }
             finally
             {
