@@ -84,7 +84,7 @@ namespace BrateLin.Engine
 
         // ---- JSON helpers ----
 
-        private static string J(string s)
+        internal static string J(string s)
         {
             if (s == null) return "\"\"";
             var sb = new StringBuilder(s.Length + 2);

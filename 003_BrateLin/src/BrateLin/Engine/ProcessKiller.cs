@@ -47,10 +47,11 @@ namespace BrateLin.Engine
             var r = new KillResult();
             string full = Path.GetFullPath(file);
             var roots = new List<int>();
+            int self = Process.GetCurrentProcess().Id;
             foreach (var p in Process.GetProcesses())
             {
                 string img = ImagePathForPid(p.Id);
-                if (img != null && string.Equals(Path.GetFullPath(img), full, StringComparison.OrdinalIgnoreCase) && p.Id != Process.GetCurrentProcess().Id)
+                if (img != null && string.Equals(Path.GetFullPath(img), full, StringComparison.OrdinalIgnoreCase) && p.Id != self)
                     roots.Add(p.Id);
                 p.Dispose();
             }

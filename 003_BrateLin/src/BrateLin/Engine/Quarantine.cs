@@ -179,25 +179,12 @@ namespace BrateLin.Engine
         private void Record(string id, string malware, string category, string original, string source, string status, string killed)
         {
             var sb = new StringBuilder("{");
-            sb.Append("\"id\":").Append(J(id)).Append(",\"malware\":").Append(J(malware)).Append(",\"category\":").Append(J(category))
-              .Append(",\"original\":").Append(J(original)).Append(",\"source\":").Append(J(source ?? "realtime"))
-              .Append(",\"status\":").Append(J(status));
-            if (!string.IsNullOrEmpty(killed)) sb.Append(",\"killed\":").Append(J(killed));
-            sb.Append(",\"time\":").Append(J(DateTime.UtcNow.ToString("o"))).Append('}');
+            sb.Append("\"id\":").Append(Detections.J(id)).Append(",\"malware\":").Append(Detections.J(malware)).Append(",\"category\":").Append(Detections.J(category))
+              .Append(",\"original\":").Append(Detections.J(original)).Append(",\"source\":").Append(Detections.J(source ?? "realtime"))
+              .Append(",\"status\":").Append(Detections.J(status));
+            if (!string.IsNullOrEmpty(killed)) sb.Append(",\"killed\":").Append(Detections.J(killed));
+            sb.Append(",\"time\":").Append(Detections.J(DateTime.UtcNow.ToString("o"))).Append('}');
             lock (_lock) File.AppendAllText(LogPath, sb + Environment.NewLine);
-        }
-
-        private static string J(string s)
-        {
-            if (s == null) return "\"\"";
-            var sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"').ToString();
         }
     }
 }
