@@ -250,5 +250,24 @@ namespace Security.Tests
             Assert.False(File.Exists(a));
             Assert.Empty(q.GetItems());
         }
+
+        [Fact]
+        public void Menu_picks_map_to_stages_and_fall_back_to_full()
+        {
+            var menu = System.Reflection.Assembly.Load("tqrpscan").GetType("MisaTro.RepairScan.Program")
+                .GetMethod("AskMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Func<string, string> pick = line =>
+            {
+                var input = Console.In; var output = Console.Out;
+                Console.SetIn(new StringReader(line)); Console.SetOut(TextWriter.Null);
+                try { var args = new object[1]; return menu.Invoke(null, args) + (((bool)args[0]) ? "+drives" : ""); }
+                finally { Console.SetIn(input); Console.SetOut(output); }
+            };
+            Assert.Equal("Full", pick("\n"));
+            Assert.Equal("Process, Registry", pick("2, 4\n"));
+            Assert.Equal("Process", pick("12\n"));
+            Assert.Equal("Files+drives", pick("7\n"));
+            Assert.Equal("Full", pick("9\n"));
+        }
     }
 }
