@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows;
+using BrateLin.Engine;
+using Forms = System.Windows.Forms;
+
+namespace BrateLin.Tray
+{
+    /// <summary>
+    /// The tray program: a notification-area icon (Settings, Quarantine, Exit), the detection log
+    /// watcher handing each event to the window that shows it, the tier-change balloon and the
+    /// reboot prompt for a pending locked-file removal.
+    /// </summary>
+    public sealed class App : Application
+    {
+        private Forms.NotifyIcon _icon;
+        private DetectionWatcher _watcher;
+        private TierChangeWatcher _tier;
+        private RtBridge _bridge;
+        private ToastWindow _toast;
+        private AskWindow _ask;
+
+        [STAThread]
+        public static void Main()
+        {
+            using (var single = new Mutex(true, @"Local\BrateLin.Tray", out bool first))
+            {
+                if (!first) return;
+                new App { ShutdownMode = ShutdownMode.OnExplicitShutdown }.Run();
+            }
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            var quarantine = new Quarantine(Path.Combine(BrateLinSettings.DataDir, "quarantine"));
+            _bridge = new RtBridge(quarantine, OpenQuarantine);
+            _bridge.OnOpenActivity = ids => Ui(() =>
+            {
+                _bridge.BatchIds = string.IsNullOrEmpty(ids) ? null : ids;
+                new ActivityFullWindow(_bridge).Show();
+            });
+            _bridge.OnOpenRansomRestore = () => Ui(() => new RansomRestoreWindow(_bridge).Show());
+
+            var menu = new Forms.ContextMenuStrip();
+            menu.Items.Add("Settings", null, (s, a) => new SettingsWindow().Show());
+            menu.Items.Add("Quarantine", null, (s, a) => OpenQuarantine());
+            menu.Items.Add("Exit", null, (s, a) => Shutdown());
+            _icon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Shield, Text = "MisaTro Anti-Malware", ContextMenuStrip = menu, Visible = true };
+            _icon.DoubleClick += (s, a) => OpenQuarantine();
+
+            _watcher = new DetectionWatcher(Path.Combine(BrateLinSettings.DataDir, "quarantine", "quarantine_log.jsonl"));
+            _watcher.Threat += (malware, original, source, status, id, killed, category, preview) => Ui(() =>
+            {
+                // A detection left for the user's decision goes to the window with per-item actions.
+                if (string.Equals(status, "review", StringComparison.OrdinalIgnoreCase))
+                    Ask().AddDetection(malware, Path.GetFileName(original), original, source, category, id);
+                else
+                    Toast().AddDetection(malware, Path.GetFileName(original), original, source, status, category, id, killed, preview);
+            });
+            _watcher.Remediation += (original, rem) => Ui(() => Toast().AddRemediation(original, rem));
+            _watcher.ThreatsNeutralized += (count, breakdown, reboot) => { if (reboot) Ui(() => Toast().ShowReboot(count)); };
+            _watcher.ScanComplete += (count, breakdown, mode, hwnd) => Ui(() => new ScanCompleteToast(_bridge, count, breakdown, mode, hwnd).Show());
+            _watcher.WebBlock += (cat, host, proc) => Ui(() => new WebBlockToast(_bridge, cat, host, proc).Show());
+            _watcher.RansomBlocked += (time, image, reason, trigger, hint) => Ui(() => new RansomAlertWindow(_bridge).Show());
+            _watcher.OpenCanaryPaths += () => Ui(() => new CanaryPathsWindow(_bridge).Show());
+            _watcher.Start();
+
+            _tier = new TierChangeWatcher();
+            _tier.Changed += (from, to) => Ui(() => _icon.ShowBalloonTip(8000, "MisaTro Anti-Malware", from + " → " + to, Forms.ToolTipIcon.Info));
+            _tier.Start();
+
+            if (RebootFlag.IsSet()) new RebootPromptWindow().ShowForPending();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _watcher?.Dispose();
+            _tier?.Dispose();
+            if (_icon != null) _icon.Visible = false;
+            base.OnExit(e);
+        }
+
+        private ToastWindow Toast() { return _toast ?? (_toast = new ToastWindow(_bridge)); }
+
+        private AskWindow Ask()
+        {
+            if (_ask == null) { _ask = new AskWindow(_bridge); _ask.Closed += (s, a) => _ask = null; }
+            return _ask;
+        }
+
+        private void OpenQuarantine() { Ui(() => new QuarantineWindow().Show()); }
+
+        private void Ui(Action a) { Dispatcher.BeginInvoke(a); }
+    }
+}
