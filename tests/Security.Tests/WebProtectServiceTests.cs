@@ -31,6 +31,11 @@ namespace Security.Tests
             psi.EnvironmentVariables["PATH"] = Run.Stubs() + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["NETSH_STATE"] = state;
             Process.Start(psi).WaitForExit();
+            // The tray's watcher shows what the service signals.
+            var blocks = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var watcher = new BrateLin.Tray.DetectionWatcher(QLog);
+            watcher.WebBlock += (cat, host, proc) => blocks.Enqueue(cat + " " + host);
+            watcher.Start();
             try
             {
                 // Enabled: upstream captured from the adapter, adapter pointed at the filter, blocks logged and signalled.
@@ -44,6 +49,7 @@ namespace Security.Tests
                 Assert.Contains("\"malware\":1", File.ReadAllText(Path.Combine(Data, "webstats.json")));
                 Assert.Contains("\"cat\":\"malware\",\"host\":\"x.bad.test\"", File.ReadAllText(Path.Combine(Data, "activity.jsonl")));
                 Assert.Contains("{\"type\":\"web-block\",\"cat\":\"malware\",\"host\":\"bad.test\"", File.ReadAllText(QLog));
+                Assert.True(Run.Until(() => blocks.Contains("malware bad.test")));
 
                 // reload.flag rebuilds the filter: the custom list and the full edition's SafeSearch now apply.
                 File.WriteAllText(Path.Combine(Data, "blocklists", "blocklist.txt"), "custom.test\n");
@@ -60,6 +66,7 @@ namespace Security.Tests
             }
             finally
             {
+                watcher.Dispose();
                 try { Process.GetProcessById(int.Parse(File.ReadAllText(state + ".lock").Trim())).Kill(); } catch { }
             }
             Assert.Contains("[gate] Web Protection not licensed — stopping filtering + restoring DNS", File.ReadAllText(Path.Combine(Data, "service.log")));
