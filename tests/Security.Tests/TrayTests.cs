@@ -121,5 +121,22 @@ namespace Security.Tests
             Assert.Throws<MissingMethodException>(() => dispatch.Invoke("ToString", "[]"));
             Assert.Throws<MissingMethodException>(() => dispatch.Invoke("ResizeTo", "[1, 2, 3]"));
         }
+
+        [Fact]
+        public void Tier_change_marker_raises_the_banner_and_is_acknowledged()
+        {
+            Directory.CreateDirectory(Data);
+            string marker = Path.Combine(Data, "tier-change.marker");
+            // The marker in the form LicenseManager.ApplyKey writes after a key changes the tier.
+            File.WriteAllText(marker, "{\"fromTier\":0,\"toTier\":3,\"fromName\":\"Free\",\"toName\":\"Pro \\\"Plus\\\"\",\"whenUtc\":\"2026-12-18T00:00:00Z\"}");
+            var changes = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var tier = new TierChangeWatcher())
+            {
+                tier.Changed += (from, to) => changes.Enqueue(from + " -> " + to);
+                tier.Start();
+                Assert.True(Run.Until(() => !File.Exists(marker)));
+            }
+            Assert.Equal(new[] { "Free -> Pro \"Plus\"" }, changes.ToArray());
+        }
     }
 }
