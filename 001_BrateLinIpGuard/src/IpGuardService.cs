@@ -29,8 +29,7 @@ namespace BrateLin.IpGuard
 
         protected override void OnStart(string[] args)
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRATELIN", "IpGuard");
-            Directory.CreateDirectory(dir);
+            string dir = Program.DataDir();
             _log = new StreamWriter(Path.Combine(dir, "ipguard.log"), true) { AutoFlush = true };
             _wfp = new WfpIpBlocker();
             if (!_wfp.Open()) { Log("[start] WFP open failed"); throw new InvalidOperationException("WFP open failed"); }

@@ -18,7 +18,7 @@ namespace BrateLin.IpGuard
             ServiceBase.Run(new IpGuardService());
         }
 
-        private static string DataDir()
+        internal static string DataDir()
         {
             var d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRATELIN", "IpGuard");
             Directory.CreateDirectory(d);

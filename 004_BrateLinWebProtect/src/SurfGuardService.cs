@@ -790,7 +790,7 @@ namespace BrateLin.WebProtect
             catch { }
         }
 
-        private static string EscapeJson(string s)
+        internal static string EscapeJson(string s)
         {
             // Only backslash and double quote are escaped; control characters pass through
             // unchanged.

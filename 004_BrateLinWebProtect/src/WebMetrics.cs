@@ -39,7 +39,7 @@ namespace BrateLin.WebProtect
                 sb.Append(string.Join(",", _byCat.Select(kv => "\"" + kv.Key + "\":" + kv.Value)));
                 sb.Append("},\"topHosts\":[");
                 sb.Append(string.Join(",", _byHost.OrderByDescending(kv => kv.Value).Take(10)
-                    .Select(kv => "{\"host\":\"" + kv.Key.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"count\":" + kv.Value + "}")));
+                    .Select(kv => "{\"host\":\"" + SurfGuardService.EscapeJson(kv.Key) + "\",\"count\":" + kv.Value + "}")));
                 sb.Append("],\"ts\":\"").Append(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")).Append("\"}");
             }
             return sb.ToString();

@@ -34,7 +34,8 @@ namespace BrateLin.Tray
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            var quarantine = new Quarantine(Path.Combine(BrateLinSettings.DataDir, "quarantine"));
+            string quarantineDir = Path.Combine(BrateLinSettings.DataDir, "quarantine");
+            var quarantine = new Quarantine(quarantineDir);
             _bridge = new RtBridge(quarantine, OpenQuarantine);
             _bridge.OnOpenActivity = ids => Ui(() =>
             {
@@ -50,7 +51,7 @@ namespace BrateLin.Tray
             _icon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Shield, Text = "MisaTro Anti-Malware", ContextMenuStrip = menu, Visible = true };
             _icon.DoubleClick += (s, a) => OpenQuarantine();
 
-            _watcher = new DetectionWatcher(Path.Combine(BrateLinSettings.DataDir, "quarantine", "quarantine_log.jsonl"));
+            _watcher = new DetectionWatcher(Path.Combine(quarantineDir, "quarantine_log.jsonl"));
             _watcher.Threat += (malware, original, source, status, id, killed, category, preview) => Ui(() =>
             {
                 // A detection left for the user's decision goes to the window with per-item actions.
