@@ -100,6 +100,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void Ask_answer_ignore_restores_without_an_exclusion_and_allow_restores_and_excludes()
+        {
+            string file, result;
+            var q = Quarantined(out file);
+            var dispatch = new SciterBridgeDispatch(new RtBridge(q, null));
+            dispatch.Invoke("Apply", "[\"" + q.GetItems().Single().Id + "\",\"ignore\"]");
+            Assert.Equal("EVIL_PAYLOAD", File.ReadAllText(file));
+            Assert.False(BrateLinSettings.Load().IsExcluded(file));
+
+            q.Apply(new ScanResult { FilePath = file, Verdict = ScanVerdict.Infected, MalwareName = "Trojan.Test.A", Category = "trojan" }, "quarantine", "realtime", out result, null);
+            dispatch.Invoke("Apply", "[\"" + q.GetItems().Single().Id + "\",\"allow\"]");
+            Assert.Equal("EVIL_PAYLOAD", File.ReadAllText(file));
+            Assert.True(BrateLinSettings.Load().IsExcluded(file));
+        }
+
+        [Fact]
         public void Dispatcher_picks_the_overload_by_argument_count_converts_numbers_and_fills_optional_parameters()
         {
             var bridge = new RtBridge(null, null);

@@ -17,7 +17,7 @@ namespace BrateLin.Tray
         private Forms.NotifyIcon _icon;
         private DetectionWatcher _watcher;
         private TierChangeWatcher _tier;
-        private RtBridge _bridge;
+        private Quarantine _quarantine;
         private ToastWindow _toast;
         private AskWindow _ask;
 
@@ -35,14 +35,7 @@ namespace BrateLin.Tray
         {
             base.OnStartup(e);
             string quarantineDir = Path.Combine(BrateLinSettings.DataDir, "quarantine");
-            var quarantine = new Quarantine(quarantineDir);
-            _bridge = new RtBridge(quarantine, OpenQuarantine);
-            _bridge.OnOpenActivity = ids => Ui(() =>
-            {
-                _bridge.BatchIds = string.IsNullOrEmpty(ids) ? null : ids;
-                new ActivityFullWindow(_bridge).Show();
-            });
-            _bridge.OnOpenRansomRestore = () => Ui(() => new RansomRestoreWindow(_bridge).Show());
+            _quarantine = new Quarantine(quarantineDir);
 
             var menu = new Forms.ContextMenuStrip();
             menu.Items.Add("Settings", null, (s, a) => new SettingsWindow().Show());
@@ -62,10 +55,10 @@ namespace BrateLin.Tray
             });
             _watcher.Remediation += (original, rem) => Ui(() => Toast().AddRemediation(original, rem));
             _watcher.ThreatsNeutralized += (count, breakdown, reboot) => { if (reboot) Ui(() => Toast().ShowReboot(count)); };
-            _watcher.ScanComplete += (count, breakdown, mode, hwnd) => Ui(() => new ScanCompleteToast(_bridge, count, breakdown, mode, hwnd).Show());
-            _watcher.WebBlock += (cat, host, proc) => Ui(() => new WebBlockToast(_bridge, cat, host, proc).Show());
-            _watcher.RansomBlocked += (time, image, reason, trigger, hint) => Ui(() => new RansomAlertWindow(_bridge).Show());
-            _watcher.OpenCanaryPaths += () => Ui(() => new CanaryPathsWindow(_bridge).Show());
+            _watcher.ScanComplete += (count, breakdown, mode, hwnd) => Ui(() => new ScanCompleteToast(Bridge(), count, breakdown, mode, hwnd).Show());
+            _watcher.WebBlock += (cat, host, proc) => Ui(() => new WebBlockToast(Bridge(), cat, host, proc).Show());
+            _watcher.RansomBlocked += (time, image, reason, trigger, hint) => Ui(() => new RansomAlertWindow(Bridge()).Show());
+            _watcher.OpenCanaryPaths += () => Ui(() => new CanaryPathsWindow(Bridge()).Show());
             _watcher.Start();
 
             _tier = new TierChangeWatcher();
@@ -83,12 +76,26 @@ namespace BrateLin.Tray
             base.OnExit(e);
         }
 
-        private ToastWindow Toast() { return _toast ?? (_toast = new ToastWindow(_bridge)); }
+        private ToastWindow Toast() { return _toast ?? (_toast = new ToastWindow(Bridge())); }
 
         private AskWindow Ask()
         {
-            if (_ask == null) { _ask = new AskWindow(_bridge); _ask.Closed += (s, a) => _ask = null; }
+            if (_ask == null) { _ask = new AskWindow(Bridge()); _ask.Closed += (s, a) => _ask = null; }
             return _ask;
+        }
+
+        // Each window claims its bridge's callbacks (close, resize, batch), so each gets its own.
+        private RtBridge Bridge()
+        {
+            var bridge = new RtBridge(_quarantine, OpenQuarantine);
+            bridge.OnOpenActivity = ids => Ui(() =>
+            {
+                var own = Bridge();
+                own.BatchIds = string.IsNullOrEmpty(ids) ? null : ids;
+                new ActivityFullWindow(own).Show();
+            });
+            bridge.OnOpenRansomRestore = () => Ui(() => new RansomRestoreWindow(Bridge()).Show());
+            return bridge;
         }
 
         private void OpenQuarantine() { Ui(() => new QuarantineWindow().Show()); }

@@ -625,7 +625,7 @@ namespace BrateLin.Tray
                         if (!string.IsNullOrEmpty(it.OriginalPath) && !s.IsExcluded(it.OriginalPath))
                         { s.Exclusions.Add(it.OriginalPath); s.Save(); }
                         break;
-                    case "ignore": _quar.Restore(it, s, out r); break;   // restaurar sin excluir
+                    case "ignore": _quar.Restore(it, null, out r); break;   // restaurar sin excluir
                     default: _quar.Keep(it, out r); break;                 // quarantine
                 }
             }

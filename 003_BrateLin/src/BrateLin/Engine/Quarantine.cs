@@ -117,7 +117,7 @@ namespace BrateLin.Engine
             return vault;
         }
 
-        /// <summary>Puts the file back where it was and excludes that path from later scans.</summary>
+        /// <summary>Puts the file back where it was; given settings, also excludes that path from later scans.</summary>
         public bool Restore(QuarantineItem item, BrateLinSettings settings, out string message)
         {
             try
