@@ -37,15 +37,18 @@ namespace Security.Tests
             File.WriteAllText(Path.Combine(d, "clean.txt"), "hello");
             File.WriteAllText(Path.Combine(d, "bad.bin"), "xx EVIL_PAYLOAD yy");
             File.WriteAllText(Path.Combine(d, "host.exe"), "host SALITY_MARK body");
+            // A core image's name outside the Windows folder is no system file.
+            File.WriteAllText(Path.Combine(d, "svchost.exe"), "EVIL_PAYLOAD");
             var r = Scan("--folders " + d);
             Assert.Equal(0, r.Item1);
-            Assert.Contains("Done. Scanned 3 file(s). Threats: 2. Cured: 1. Quarantined: 1.", r.Item2);
+            Assert.Contains("Done. Scanned 4 file(s). Threats: 3. Cured: 1. Quarantined: 2.", r.Item2);
+            Assert.False(File.Exists(Path.Combine(d, "svchost.exe")));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(d, "clean.txt")));
             Assert.False(File.Exists(Path.Combine(d, "bad.bin")));
             Assert.Equal("host  body", File.ReadAllText(Path.Combine(d, "host.exe")));
             Assert.Contains("\"malware\":\"Trojan.Test.A\",\"category\":\"trojan\",\"original\":\"" + Path.Combine(d, "bad.bin") + "\",\"source\":\"rescue\",\"status\":\"quarantined\"", QLog);
             string history = File.ReadAllLines(Path.Combine(Data, "scan_history.jsonl")).Last();
-            Assert.Contains("\"threats\":2", history);
+            Assert.Contains("\"threats\":3", history);
             Assert.Contains("\"action\":\"cured\"", history);
             Assert.Contains("W32.Sality.AE", File.ReadAllText(Path.Combine(Data, "logs", "detections.jsonl")));
         }

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace BrateLin.Engine
 {
-    /// <summary>Files that must never be killed, cured or quarantined: the operating system's own.</summary>
+    /// <summary>Files that must never be killed, cured or quarantined: the operating system's own core images.</summary>
     public static class ProtectionPolicy
     {
         private static readonly string[] CriticalNames =
@@ -17,16 +17,11 @@ namespace BrateLin.Engine
             if (string.IsNullOrEmpty(path)) return false;
             string full;
             try { full = Path.GetFullPath(path); } catch { return false; }
-            if (Array.IndexOf(CriticalNames, Path.GetFileName(full).ToLowerInvariant()) >= 0) return true;
-            // Mono answers "" for the Windows and System folders; an empty folder protects nothing.
-            foreach (var dir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                                        Environment.GetFolderPath(Environment.SpecialFolder.System) })
-            {
-                if (string.IsNullOrEmpty(dir)) continue;
-                string d = dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (full.StartsWith(d, StringComparison.OrdinalIgnoreCase)) return true;
-            }
-            return false;
+            if (Array.IndexOf(CriticalNames, Path.GetFileName(full).ToLowerInvariant()) < 0) return false;
+            // Only the real images under the Windows folder; Mono answers "" for it, which protects nothing.
+            string dir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (string.IsNullOrEmpty(dir)) return false;
+            return full.StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
