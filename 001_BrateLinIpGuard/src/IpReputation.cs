@@ -81,6 +81,8 @@ namespace BrateLin.IpGuard
         public Verdict CheckNow(string ip, bool strict, Action<string, bool> onLate)
         {
             string cached;
+            IPAddress a;   // a dual-stack socket lists an IPv4 peer as ::ffff:a.b.c.d
+            if (IPAddress.TryParse(ip, out a) && a.IsIPv4MappedToIPv6) ip = a.MapToIPv4().ToString();
             lock (_gate)
             {
                 if (_bad.Contains(ip)) return Verdict.Block;

@@ -46,6 +46,7 @@ namespace BrateLin.IpGuard
         {
             IPAddress a;
             if (_engine == IntPtr.Zero || !IPAddress.TryParse(ip, out a)) return false;
+            if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();   // IPv4 traffic only meets a V4 filter
             lock (_gate)
             {
                 if (_filters.ContainsKey(a.ToString())) return false;

@@ -42,6 +42,7 @@ namespace Security.Tests
             {
                 Assert.Contains("10.1.2.3 -> ALLOWLISTED", Run.Exe("BrateLinIpGuard.exe", "--check 10.1.2.3").Item2);
                 Assert.Contains("203.0.113.4 -> Block", Run.Exe("BrateLinIpGuard.exe", "--check 203.0.113.4").Item2);
+                Assert.Contains("::ffff:203.0.113.4 -> Block", Run.Exe("BrateLinIpGuard.exe", "--check ::ffff:203.0.113.4").Item2);
                 var first = Run.Exe("BrateLinIpGuard.exe", "--check 198.51.100.7").Item2;
                 Assert.Contains("198.51.100.7 -> Unknown", first);
                 Assert.Contains("late: 198.51.100.7 bad=True", first);
