@@ -19,6 +19,7 @@ namespace BrateLin.WebProtect
         private static readonly TimeSpan CacheFor = TimeSpan.FromMinutes(30);
         private readonly Action<string> _log;
         private readonly string _baseUrl;
+        private readonly string _ownHost;   // never asked about: resolving it comes back through the filter
         private readonly ConcurrentDictionary<string, Tuple<string, DateTime>> _cache =
             new ConcurrentDictionary<string, Tuple<string, DateTime>>(StringComparer.OrdinalIgnoreCase);
 
@@ -38,6 +39,8 @@ namespace BrateLin.WebProtect
                     }
             }
             catch { }
+            Uri u;
+            _ownHost = Uri.TryCreate(_baseUrl, UriKind.Absolute, out u) ? u.Host : null;
         }
 
         /// <summary>The category that blocks host, or null.</summary>
@@ -45,6 +48,7 @@ namespace BrateLin.WebProtect
         {
             if (string.IsNullOrEmpty(host)) return null;
             host = host.TrimEnd('.').ToLowerInvariant();
+            if (host == _ownHost) return null;
             Tuple<string, DateTime> hit;
             string cat;
             if (_cache.TryGetValue(host, out hit) && hit.Item2 > DateTime.UtcNow) cat = hit.Item1;

@@ -76,13 +76,14 @@ namespace Security.Tests
         public void Cloud_verdict_blocks_only_when_strict()
         {
             Directory.CreateDirectory(Data);
-            var cloud = Run.Cloud(Data, "phish.test phishing\n");
+            var cloud = Run.Cloud(Data, "phish.test phishing\n127.0.0.3 phishing\n");
             try
             {
                 var lookup = new MisaTroDomainLookup(_ => { });
                 Assert.Null(lookup.CheckBlock("a.phish.test", false));
                 Assert.Equal("phishing", lookup.CheckBlock("a.phish.test", true));
                 Assert.Null(lookup.CheckBlock("good.test", true));
+                Assert.Null(lookup.CheckBlock("127.0.0.3", true));   // the cloud's own host is never asked about
                 cloud.Kill(); cloud.WaitForExit();
                 // Cached verdicts stay; a name the cloud never answered gets none.
                 Assert.Equal("phishing", lookup.CheckBlock("a.phish.test", true));
