@@ -80,24 +80,24 @@ namespace BrateLin.IpGuard
         /// </summary>
         public Verdict CheckNow(string ip, bool strict, Action<string, bool> onLate)
         {
-            string cached;
-            IPAddress a;   // a dual-stack socket lists an IPv4 peer as ::ffff:a.b.c.d
-            if (IPAddress.TryParse(ip, out a) && a.IsIPv4MappedToIPv6) ip = a.MapToIPv4().ToString();
+            string cached, key = ip;
+            IPAddress a;   // a dual-stack socket lists an IPv4 peer as ::ffff:a.b.c.d: look it up as IPv4
+            if (IPAddress.TryParse(ip, out a) && a.IsIPv4MappedToIPv6) key = a.MapToIPv4().ToString();
             lock (_gate)
             {
-                if (_bad.Contains(ip)) return Verdict.Block;
-                if (_cache.TryGetValue(ip, out cached)) return IsBad(cached, strict) ? Verdict.Block : Verdict.Allow;
-                if (!_asking.Add(ip)) return Verdict.Unknown;
+                if (_bad.Contains(key)) return Verdict.Block;
+                if (_cache.TryGetValue(key, out cached)) return IsBad(cached, strict) ? Verdict.Block : Verdict.Allow;
+                if (!_asking.Add(key)) return Verdict.Unknown;
             }
             ThreadPool.QueueUserWorkItem(delegate
             {
-                string v = Ask(ip);
+                string v = Ask(key);
                 lock (_gate)
                 {
-                    _asking.Remove(ip);
+                    _asking.Remove(key);
                     if (v == null) return;
-                    _cache[ip] = v;
-                    try { File.AppendAllText(Path.Combine(_dir, "verdicts.txt"), ip + "\t" + v + Environment.NewLine); } catch { }
+                    _cache[key] = v;
+                    try { File.AppendAllText(Path.Combine(_dir, "verdicts.txt"), key + "\t" + v + Environment.NewLine); } catch { }
                 }
                 if (onLate != null) onLate(ip, IsBad(v, strict));
             });
