@@ -1,7 +1,8 @@
 /*
  * Opens a running process for query and read access and walks its address space one region at a
  * time with VirtualQueryEx. Each committed executable region goes to TQScanEngine.ScanBuffer if it
- * is private, or if it is mapped from a file outside the Windows and Windows Defender folders.
+ * is private, or if it is mapped from a file outside the system volume's System32, SysWOW64, WinSxS
+ * and Windows Defender folders.
  * ScanPrivateExec drives the walk and stops at the first Infected verdict. IsMappedToSystemFile is
  * consulted only for mapped regions and reuses the same process handle, which ScanPrivateExec
  * closes in its finally block. Reads are capped per region and per process, so one call never
@@ -64,6 +65,8 @@ namespace BrateLin.Engine
         [DllImport("psapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint GetMappedFileNameW(IntPtr hProc, IntPtr lpv,
             StringBuilder buf, uint bufSize);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern uint QueryDosDeviceW(string deviceName, StringBuilder target, uint max);
 
         // PROCESS_QUERY_INFORMATION|VM_READ = 0x410, so protected/system
         // processes (lsass, csrss...) refuse the handle -> null, no client
@@ -151,13 +154,23 @@ namespace BrateLin.Engine
             if (!path.StartsWith(volumePrefix, StringComparison.OrdinalIgnoreCase)) return false;
             // Example: \Device\HarddiskVolume3\Windows\System32\ntdll.dll finds root at the
             // backslash after the 3, so rel is \Windows\System32\ntdll.dll and the method returns
-            // true. Any volume number is accepted.
+            // true when volume 3 holds the Windows folder.
             int root = path.IndexOf('\\', volumePrefix.Length);
             if (root < 0) return false;
+            // Only the system volume counts (QueryDosDeviceW("C:") names its device), so a
+            // self-made \Windows folder on another volume does not.
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var dev = new StringBuilder(512);
+            if (win.Length < 3 || QueryDosDeviceW(win.Substring(0, 2), dev, (uint)dev.Capacity) == 0
+                || !string.Equals(dev.ToString(), path.Substring(0, root), StringComparison.OrdinalIgnoreCase)) return false;
             string rel = path.Substring(root);
-            // The match runs only against the path from the volume root, so a \Windows folder on
-            // any volume qualifies.
-            if (rel.StartsWith("\\Windows\\", StringComparison.OrdinalIgnoreCase)) return true;
+            // Files directly in System32 or SysWOW64 (both prefixes are 18 characters long) and the
+            // component store qualify; the other Windows folders, such as Temp, Tasks or
+            // System32\spool, users can write to.
+            if ((rel.StartsWith("\\Windows\\System32\\", StringComparison.OrdinalIgnoreCase)
+                 || rel.StartsWith("\\Windows\\SysWOW64\\", StringComparison.OrdinalIgnoreCase))
+                && rel.IndexOf('\\', 18) < 0) return true;
+            if (rel.StartsWith("\\Windows\\WinSxS\\", StringComparison.OrdinalIgnoreCase)) return true;
             if (rel.StartsWith("\\Program Files\\Windows Defender\\", StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
