@@ -274,6 +274,10 @@ namespace BrateLin.Engine
                                         continue;
                                     }
                                 }
+                                // A relative ImagePath (System32\drivers\x.sys) is relative to the
+                                // Windows folder, not to the working directory.
+                                if (exe != null && !Path.IsPathRooted(exe))
+                                    image = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), exe);
                                 AddResolved(set, image);
                             }
                         }
