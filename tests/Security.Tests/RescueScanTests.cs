@@ -91,9 +91,15 @@ namespace Security.Tests
                 k.SetValue("secbad", "/nonexistent/x.exe");
             using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")) k.SetValue("secauto", target);
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\SecTest\Pup")) k.SetValue("x", "1");
+            // An unquoted server command whose folder name holds a space.
+            string server = Path.Combine(d, "with space", "srv.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(server));
+            File.WriteAllText(server, "EVIL_PAYLOAD");
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\SecTest\Srv")) k.SetValue("cmd", server + " -Embedding");
             using (var gz = new GZipStream(File.Create(Path.Combine(Data, "engine", "regdb.tqdb")), CompressionMode.Compress))
             {
-                var b = Encoding.UTF8.GetBytes("REGDB 1\nH\tadware\treg\tHKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Run|secbad\nM\tpup\treg\tHKCU\\Software\\SecTest\\Pup\n");
+                var b = Encoding.UTF8.GetBytes("REGDB 1\nH\tadware\treg\tHKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Run|secbad\nM\tpup\treg\tHKCU\\Software\\SecTest\\Pup\n"
+                    + "M\ttrojan\treg\tHKCU\\Software\\SecTest\\Srv|cmd\n");
                 gz.Write(b, 0, b.Length);
             }
             try
@@ -105,6 +111,9 @@ namespace Security.Tests
                     Assert.Null(k.GetValue("secbad"));
                 using (var k = Registry.CurrentUser.OpenSubKey(@"Software\SecTest\Pup")) Assert.NotNull(k);
                 Assert.False(File.Exists(target));
+                // The server file is found in full, confirmed infected, and its entry removed.
+                Assert.Contains("REGISTRY: HKEY_CURRENT_USER\\Software\\SecTest\\Srv|cmd  (trojan) — removed", r.Item2);
+                Assert.False(File.Exists(server));
             }
             finally
             {

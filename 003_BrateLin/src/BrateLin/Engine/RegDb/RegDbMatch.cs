@@ -266,8 +266,9 @@ namespace BrateLin.Engine.RegDb
                 int end = c.IndexOf('"', 1);
                 if (end > 1) return c.Substring(1, end - 1);
             }
-            int sp = c.IndexOf(' ');
-            return sp > 0 ? c.Substring(0, sp) : c;
+            // An unquoted path may hold spaces: it ends after its executable extension, as the
+            // autorun sweep cuts it.
+            return AutorunEnumerator.ExtractExePath(c) ?? "";
         }
 
         static bool CharMatch(char wc, char sc)
