@@ -72,12 +72,12 @@ namespace BrateLin.Engine
                 ForEach(scope, cls, mo =>
                 {
                     string name = mo["Name"] as string;
-                    // ScriptText is searched as well, so a consumer that embeds the path inside an
-                    // inline script is also removed.
-                    bool refs = Refs(mo["ExecutablePath"] as string, mal)
-                             || Refs(mo["CommandLineTemplate"] as string, mal)
-                             || Refs(mo["ScriptFileName"] as string, mal)
-                             || Refs(mo["ScriptText"] as string, mal);
+                    // Each class is read through its own properties (a property the class lacks
+                    // throws). ScriptText is searched as well, so a consumer that embeds the path
+                    // inside an inline script is also removed.
+                    bool refs = cls == "CommandLineEventConsumer"
+                        ? Refs(mo["ExecutablePath"] as string, mal) || Refs(mo["CommandLineTemplate"] as string, mal)
+                        : Refs(mo["ScriptFileName"] as string, mal) || Refs(mo["ScriptText"] as string, mal);
                     if (!refs) return;
                     try
                     {
