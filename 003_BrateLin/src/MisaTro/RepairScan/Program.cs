@@ -931,10 +931,13 @@ namespace MisaTro.RepairScan
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return null;
+                    // Both pipes are drained while the tool runs, so a full pipe cannot stall it.
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     // Waits at most 30,000 ms (30 s); a tool still running is killed and null is
                     // returned.
                     if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } return null; }
-                    return (p.StandardOutput.ReadToEnd() ?? "").Trim();
+                    return (output.Result ?? "").Trim();
                 }
             }
             catch { return null; }
