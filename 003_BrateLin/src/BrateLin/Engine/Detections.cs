@@ -70,7 +70,7 @@ namespace BrateLin.Engine
             if (string.IsNullOrEmpty(threat)) return "Malware";
             string t = threat.ToLowerInvariant();
             if (t.Contains("ransom") || t.Contains("crypt") || t.Contains("filecrypter")) return "Ransomware";
-            if (t.Contains("backdoor") || t.Contains("rat") || t.Contains("njrat") || t.Contains("asyncrat") || t.Contains("quasar") || t.Contains("remcos")) return "Backdoor";
+            if (t.Contains("backdoor") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\brat\b") || t.Contains("njrat") || t.Contains("asyncrat") || t.Contains("quasar") || t.Contains("remcos")) return "Backdoor";
             if (t.Contains("spy") || t.Contains("stealer") || t.Contains("keylog")) return "Spyware";
             if (t.Contains("worm")) return "Worm";
             if (t.Contains("dropper") || t.Contains("downloader")) return "Dropper";
