@@ -365,6 +365,7 @@ public sealed class DnsProxy
             if (name != null && IsInternalName(name))
             {
                 var r0 = QueryOnce(_upstream, req, 2500); // device DNS only, 2.5s timeout
+                if (r0 != null && (r0.Resp[2] & 0x02) != 0) return QueryTcp(_upstream, req, 2500) ?? r0.Resp; // truncated: over TCP
                 return r0 != null ? r0.Resp : null;       // null drops the client
             }
             if (name != null && SafeSearchEnabled)
@@ -429,6 +430,8 @@ public sealed class DnsProxy
             Interlocked.Increment(ref CacheHits); return hit.Response;
         }
         byte[] raced = RaceInline(req, key);
+        // A truncated UDP answer (TC bit) is asked again over TCP, as the client itself did.
+        if (raced != null && (raced[2] & 0x02) != 0) raced = QueryTcp(_upstream, req, 2500) ?? raced;
         if (raced != null) { byte[] rblk = CnameNxIfBlocked(raced, req); return rblk != null ? rblk : raced; }
         CacheEntry stale;
         // Stale replies are returned without the CNAME recheck.
@@ -665,6 +668,23 @@ public sealed class DnsProxy
 
     private sealed class QResult { public byte[] Resp; public IPEndPoint Resolver; }
 
+    // one upstream query over TCP (RFC 1035 length-prefixed); returns the reply or null
+    private static byte[] QueryTcp(IPEndPoint resolver, byte[] req, int timeoutMs)
+    {
+        try
+        {
+            using (var tc = new TcpClient(resolver.AddressFamily))
+            {
+                if (!tc.ConnectAsync(resolver.Address, resolver.Port).Wait(timeoutMs)) return null;
+                tc.ReceiveTimeout = timeoutMs; tc.SendTimeout = timeoutMs;
+                var ns = tc.GetStream();
+                WriteTcpMessage(ns, req);
+                return ReadTcpMessage(ns);
+            }
+        }
+        catch { return null; }
+    }
+
     // a reply whose CNAME target is blocked must read as BLOCKED, not as a relayed upstream answer
     private bool CnameBlocked(byte[] resp, byte[] req, IPEndPoint client, UdpClient listener)
     {
@@ -719,7 +739,7 @@ public sealed class DnsProxy
     }
 
     // store a fresh upstream answer. TTL = the answer's own minimum TTL (60s if unreadable).
-    // Cache ONLY: NOERROR with at least one actual answer record. Negative answers (NXDOMAIN,
+    // Cache ONLY: NOERROR, not truncated, with at least one actual answer record. Negative answers (NXDOMAIN,
     // NODATA, SERVFAIL) are not cached, so a name that comes up later isn't kept dark.
     private void StoreCache(string key, byte[] resp)
     {
@@ -728,6 +748,7 @@ public sealed class DnsProxy
             if (key == null || resp == null || resp.Length < 12) return;
             // Low four bits of byte 3 are RCODE; any nonzero code is not cached.
             if ((resp[3] & 0x0F) != 0) return; // RCODE != NOERROR
+            if ((resp[2] & 0x02) != 0) return; // TC: truncated, the full answer needs TCP
             // Bytes 6 and 7 hold ANCOUNT.
             if (((resp[6] << 8) | resp[7]) <= 0) return; // ANCOUNT == 0 (NODATA)
             int ttl = DnsPacket.TryReadMinTtl(resp, resp.Length); if (ttl < 0) ttl = 60;

@@ -20,9 +20,12 @@ namespace Security.Tests
         public Upstream()
         {
             string conf = Path.Combine(Path.GetTempPath(), "sec-tests-dnsmasq.conf");
+            // big.test: eight long TXT records, more than a UDP answer without EDNS holds.
+            string big = "";
+            for (int i = 0; i < 8; i++) big += "txt-record=big.test,\"" + i + new string('x', 200) + "\"\n";
             File.WriteAllText(conf, "no-resolv\nno-hosts\nlisten-address=127.0.0.2\nbind-interfaces\nport=53\n"
                 + "address=/good.test/192.0.2.10\naddress=/ok.ads.example/192.0.2.11\naddress=/www.google.com/192.0.2.99\n"
-                + "cname=alias.test,bad.test\naddress=/bad.test/192.0.2.66\n");
+                + "cname=alias.test,bad.test\naddress=/bad.test/192.0.2.66\n" + big);
             _p = Process.Start(new ProcessStartInfo("dnsmasq", "-k -C " + conf) { UseShellExecute = false });
             Thread.Sleep(500);
         }
@@ -40,13 +43,13 @@ namespace Security.Tests
             return ms.ToArray();
         }
 
-        public static byte[] Udp(string name, ushort type = 1)
+        public static byte[] Udp(string name, ushort type = 1, int port = 53)
         {
             using (var u = new UdpClient())
             {
                 u.Client.ReceiveTimeout = 5000;
                 var q = Query(name, type);
-                u.Send(q, q.Length, new IPEndPoint(IPAddress.Loopback, 53));
+                u.Send(q, q.Length, new IPEndPoint(IPAddress.Loopback, port));
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 return u.Receive(ref from);
             }

@@ -86,6 +86,11 @@ namespace Security.Tests
             var ok = Dns.Tcp("good.test");
             Assert.Equal(0x12, ok[0]);
             Assert.Equal("192.0.2.10", Dns.LastA(ok));
+            // The retry over TCP after a truncated UDP answer gets the whole record set.
+            Assert.NotEqual(0, Dns.Udp("big.test", 16)[2] & 0x02);
+            var big = Dns.Tcp("big.test", 16);
+            Assert.Equal(0, big[2] & 0x02);
+            Assert.Equal(8, Dns.Answers(big));
         }
     }
 
