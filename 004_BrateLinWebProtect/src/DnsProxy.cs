@@ -643,7 +643,7 @@ public sealed class DnsProxy
     {
         try
         {
-            using (var s = new UdpClient())
+            using (var s = new UdpClient(resolver.AddressFamily))
             {
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
                 s.Send(req, req.Length, resolver);

@@ -92,6 +92,22 @@ namespace Security.Tests
             Assert.Equal(0, big[2] & 0x02);
             Assert.Equal(8, Dns.Answers(big));
         }
+
+        [Fact]
+        public void Internal_names_go_to_an_ipv6_device_dns_only()
+        {
+            Process.Start("ip", "-6 addr add fd00::53/128 dev lo nodad").WaitForExit();
+            var dm = Process.Start(new ProcessStartInfo("dnsmasq", "-k --no-resolv --no-hosts --listen-address=fd00::53 --bind-interfaces"
+                + " --address=/host.corp.test/192.0.2.77") { UseShellExecute = false });
+            var proxy = new DnsProxy(new DomainMatcher(), System.Net.IPAddress.Parse("fd00::53")) { FilteringReady = true, InternalSuffixes = new[] { "corp.test" } };
+            try
+            {
+                Thread.Sleep(500);
+                proxy.Start(System.Net.IPAddress.Loopback, 5353);
+                Assert.Equal("192.0.2.77", Dns.LastA(Dns.Udp("host.corp.test", 1, 5353)));
+            }
+            finally { proxy.Stop(); dm.Kill(); }
+        }
     }
 
     public class WebProtectPackTests
