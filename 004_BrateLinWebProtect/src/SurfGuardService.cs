@@ -253,16 +253,16 @@ namespace BrateLin.WebProtect
                     string reload = Path.Combine(_dataDir, "reload.flag");
                     if (File.Exists(reload))
                     {
-                        // The flag is deleted before rebuilding. A failed bootstrap is not retried
-                        // on later ticks, and _proxy stays null until enabled.flag is toggled,
-                        // because the first branch then sees licensed && _proxy == null.
+                        // The flag is deleted before rebuilding. A failed bootstrap puts the
+                        // adapters' own DNS back; the next tick then sees licensed && _proxy == null
+                        // and starts filtering again through the first branch.
                         try { File.Delete(reload); } catch { }
                         Log("[reload] config changed — rebuilding filter");
                         try { _proxy.Stop(); } catch { }
                         _proxy = null;
                         DnsProxy p2;
-                        // The adapters keep pointing at loopback across the rebuild; only the
-                        // listener is replaced. No DnsSwitch call is needed here.
+                        // The adapters keep pointing at loopback across a successful rebuild; only
+                        // the listener is replaced.
                         if (BootstrapFromBaseDir(_dataDir, out p2))
                         {
                             _proxy = p2;
@@ -271,7 +271,7 @@ namespace BrateLin.WebProtect
                             FlushDns();
                             Log("[reload] applied + DNS cache flushed");
                         }
-                        else Log("[reload] bootstrap failed — will retry");
+                        else { Log("[reload] bootstrap failed — restoring DNS, will retry"); DnsSwitch.Restore(Log); }
                     }
                 }
             }

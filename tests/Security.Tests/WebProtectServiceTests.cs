@@ -59,6 +59,20 @@ namespace Security.Tests
                 Assert.True(Run.Until(() => { try { return Dns.Rcode(Dns.Udp("custom.test")) == 3; } catch { return false; } }));
                 Assert.Equal("216.239.38.120", Dns.LastA(Dns.Udp("www.google.com")));
 
+                // A rebuild that cannot bind :53 (a plain socket takes it the moment the old filter lets
+                // go) puts the adapter's own DNS back until a later tick can bind.
+                string grab = Path.Combine(Path.GetTempPath(), "sec-grab53.py");
+                File.WriteAllText(grab, "import socket, time\nwhile True:\n    s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)\n"
+                    + "    try:\n        s.bind(('127.0.0.1', 53)); break\n    except OSError:\n        s.close()\ntime.sleep(60)\n");
+                var holder = Run.Python(grab);
+                try
+                {
+                    File.WriteAllText(Path.Combine(Data, "reload.flag"), "");
+                    Assert.True(Run.Until(() => State(state) == "Ethernet\t127.0.0.2\tdhcp\t\n"));
+                }
+                finally { holder.Kill(); }
+                Assert.True(Run.Until(() => State(state).Contains("static\t127.0.0.1")));
+
                 // Disabled: DNS restored, filtering stops.
                 File.Delete(Path.Combine(Data, "enabled.flag"));
                 Assert.True(Run.Until(() => State(state) == "Ethernet\t127.0.0.2\tdhcp\t\n"));
