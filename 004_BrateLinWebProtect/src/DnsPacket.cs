@@ -28,10 +28,13 @@ namespace BrateLin.WebProtect
                     // plus the next byte give the offset, e.g. C0 0C points to 12.
                     if ((lab & 0xC0) == 0xC0)
                     {
-                        // compression pointer - in a question this is unusual; follow once.
+                        // compression pointer - in a question this is unusual; follow once and
+                        // put the labels read so far in front of the name it points at.
                         if (pos >= len) return null;
                         int off = ((lab & 0x3F) << 8) | buf[pos++];
-                        return ReadNameAt(buf, len, off, 0);
+                        string rest = ReadNameAt(buf, len, off, 0);
+                        if (rest == null) return null;
+                        return sb.Length == 0 ? rest : rest.Length == 0 ? sb.ToString() : sb + "." + rest;
                     }
                     // Labels are at most 63 bytes and must fit within len; otherwise the name is
                     // treated as malformed.
