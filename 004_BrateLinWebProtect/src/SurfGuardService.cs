@@ -313,7 +313,7 @@ namespace BrateLin.WebProtect
                     }
                 }
                 // _activity is not closed here; only the service log is flushed and closed.
-                if (_log != null) { _log.Flush(); _log.Close(); _log = null; }
+                lock (_logLock) if (_log != null) { _log.Flush(); _log.Close(); _log = null; }
             }
             catch { }
         }
@@ -352,7 +352,7 @@ namespace BrateLin.WebProtect
                     // reboot.
                     if (_proxy != null) { try { _proxy.Stop(); } catch { } _proxy = null; }
                 }
-                if (_log != null) { _log.Flush(); _log.Close(); _log = null; }
+                lock (_logLock) if (_log != null) { _log.Flush(); _log.Close(); _log = null; }
             }
             catch { }
         }
@@ -694,11 +694,14 @@ namespace BrateLin.WebProtect
             {
                 var psi = new ProcessStartInfo("netsh", "interface ipv4 show dnsservers")
                 { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, WindowStyle = ProcessWindowStyle.Hidden };
-                var p = Process.Start(psi);
-                // The output is read to the end before waiting, so a full pipe buffer cannot block
-                // netsh.
-                string outp = p.StandardOutput.ReadToEnd();
-                if (!p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
+                string outp;
+                using (var p = Process.Start(psi))
+                {
+                    // The output is read to the end before waiting, so a full pipe buffer cannot
+                    // block netsh.
+                    outp = p.StandardOutput.ReadToEnd();
+                    if (!p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
+                }
                 var sb = new System.Text.StringBuilder();
                 string cur = ""; string line;
                 foreach (string l in outp.Split('\n'))
@@ -706,8 +709,10 @@ namespace BrateLin.WebProtect
                     string t = l.Trim();
                     if (t.StartsWith("Configuration for interface", StringComparison.OrdinalIgnoreCase))
                         cur = t.Substring(t.IndexOf('"') + 1).TrimEnd('"');
-                    else if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^\d{1,3}(\.\d{1,3}){3}$"))
-                        sb.Append(cur).Append('=').Append(t).Append("  ");
+                    // A server alone on its line, or the first one after the static label.
+                    else if (t.IndexOf("DHCP", StringComparison.OrdinalIgnoreCase) < 0
+                             && System.Text.RegularExpressions.Regex.IsMatch(t, @"(^|\s)\d{1,3}(\.\d{1,3}){3}$"))
+                        sb.Append(cur).Append('=').Append(t.Substring(t.LastIndexOf(' ') + 1)).Append("  ");
                     else if (t.IndexOf("DHCP", StringComparison.OrdinalIgnoreCase) >= 0 && cur.Length > 0)
                     { sb.Append(cur).Append("=DHCP  "); cur = ""; }
                 }
@@ -772,8 +777,8 @@ namespace BrateLin.WebProtect
             {
                 var psi = new ProcessStartInfo("sc.exe", args)
                     { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
-                var p = Process.Start(psi);
-                if (p != null && !p.WaitForExit(5000)) { try { p.Kill(); } catch { } }
+                using (var p = Process.Start(psi))
+                    if (p != null && !p.WaitForExit(5000)) { try { p.Kill(); } catch { } }
             }
             catch { }
         }
@@ -784,8 +789,8 @@ namespace BrateLin.WebProtect
             {
                 var psi = new ProcessStartInfo("ipconfig", "/flushdns")
                     { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
-                var p = Process.Start(psi);
-                if (p != null && !p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
+                using (var p = Process.Start(psi))
+                    if (p != null && !p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
             }
             catch { }
         }
