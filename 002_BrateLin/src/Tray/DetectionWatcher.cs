@@ -77,7 +77,13 @@ namespace BrateLin.Tray
                     using (var fs = new FileStream(_logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         fs.Seek(_pos, SeekOrigin.Begin);
-                        using (var sr = new StreamReader(fs))
+                        // Only the bytes up to the measured length, and only whole lines: what was
+                        // appended since, or a line still being written, waits for the next pass.
+                        var bytes = new byte[len - _pos];
+                        int got = 0, n;
+                        while (got < bytes.Length && (n = fs.Read(bytes, got, bytes.Length - got)) > 0) got += n;
+                        int whole = got == 0 ? 0 : Array.LastIndexOf(bytes, (byte)'\n', got - 1) + 1;
+                        using (var sr = new StringReader(Encoding.UTF8.GetString(bytes, 0, whole)))
                         {
                             string line;
                             while ((line = sr.ReadLine()) != null)
@@ -176,7 +182,7 @@ namespace BrateLin.Tray
                                 }
                             }
                         }
-                        _pos = len;
+                        _pos += whole;
                     }
                     try { if (_posPath != null) File.WriteAllText(_posPath, _pos.ToString()); } catch { }
                 }
