@@ -283,8 +283,9 @@ namespace BrateLin.Tray
                     using (var sw = new StreamWriter(client, new System.Text.UTF8Encoding(false)) { AutoFlush = true })
                     using (var sr = new StreamReader(client, System.Text.Encoding.UTF8))
                     {
+                        // hintPath is passed on as read, still JSON-escaped.
                         string payload = "{\"op\":\"rollback-restore\",\"eventTimeUtc\":\""
-                                         + evtTime + "\",\"hintPath\":\"" + hintPath.Replace("\\", "\\\\") + "\"}";
+                                         + evtTime + "\",\"hintPath\":\"" + hintPath + "\"}";
                         sw.WriteLine(payload);
                         string line;
                         while ((line = sr.ReadLine()) != null)
@@ -297,7 +298,7 @@ namespace BrateLin.Tray
                 }
                 return "{\"error\":\"no response\"}";
             }
-            catch (Exception ex) { return "{\"error\":\"" + ex.Message.Replace("\"", "'") + "\"}"; }
+            catch (Exception ex) { return "{\"error\":" + J(ex.Message.Replace("\"", "'")) + "}"; }
         }
 
         // Detecciones de escaneos manuales (scan_detections.jsonl) - Informes recientes.

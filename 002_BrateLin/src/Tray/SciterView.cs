@@ -305,7 +305,7 @@ namespace BrateLin.Tray
                 }
                 catch (Exception ex)
                 {
-                    body = "{\"error\":\"" + (ex.Message ?? "").Replace("\\", "\\\\").Replace("\"", "'") + "\"}";
+                    body = "{\"error\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize((ex.Message ?? "").Replace("\"", "'")) + "}";
                 }
 
                 DeliverAsync(uri, requestId, body, hwnd);
