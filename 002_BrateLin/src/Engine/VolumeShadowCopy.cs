@@ -134,7 +134,12 @@ namespace BrateLin.Engine
                 int h = int.Parse(s.Substring(8, 2));
                 int mi = int.Parse(s.Substring(10, 2));
                 int se = int.Parse(s.Substring(12, 2));
-                return new DateTime(y, mo, d, h, mi, se, DateTimeKind.Utc);
+                var t = new DateTime(y, mo, d, h, mi, se, DateTimeKind.Utc);
+                // The WMI form ends in the local offset from UTC in minutes
+                // (yyyyMMddHHmmss.ffffff+060), which is taken off to give UTC.
+                int off;
+                if (s.Length >= 25 && int.TryParse(s.Substring(21, 4), out off)) t = t.AddMinutes(-off);
+                return t;
             }
             catch { return DateTime.MinValue; }
         }
