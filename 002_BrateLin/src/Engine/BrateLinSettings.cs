@@ -701,6 +701,9 @@ namespace BrateLin.Engine
                 catch
                 {
                     var d = new BrateLinSettings();
+                    // The unreadable file is kept beside as settings.json.bad before the defaults
+                    // are written, so the user's exclusions and choices are not lost.
+                    try { File.Copy(FilePath, FilePath + ".bad", true); } catch { }
                     try { d.Save(); } catch { }
                     return d;
                 }
