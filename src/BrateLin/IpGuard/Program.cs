@@ -54,7 +54,7 @@ namespace BrateLin.IpGuard
             if (rep.IsAllowlisted(ip)) { Console.WriteLine(ip + " -> ALLOWLISTED (private/reserved/user)"); return; }
             var v = rep.CheckNow(ip, false, delegate(string x, bool bad) { Console.WriteLine("  late: " + x + " bad=" + bad); });
             Console.WriteLine(ip + " -> " + v + " (UNKNOWN warms the cloud in the background — watch for a 'late:' line)");
-            System.Threading.Thread.Sleep(2500);
+            Thread.Sleep(2500);
         }
     }
 }

@@ -59,7 +59,7 @@ namespace BrateLin.IpGuard
                     if (v4)
                     {
                         c.conditionValue.type = FWP_UINT32;
-                        c.conditionValue.value = (ulong)(((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3]);
+                        c.conditionValue.value = ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
                     }
                     else
                     {
