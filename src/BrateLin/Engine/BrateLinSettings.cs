@@ -588,12 +588,12 @@ namespace BrateLin.Engine
             {
                 RemediationEnabled = KillRunningMalware || RemovePersistentAtReboot;
                 RemediateKillProcOd = RemediateKillProcRt = KillRunningMalware;
-                bool scg = RemovePersistentAtReboot;
-                RemediatePersistenceOd = RemediatePersistenceRt = scg;
-                RemediateHostsOd = RemediateHostsRt = scg;
-                RemediateBrowserOd = RemediateBrowserRt = scg;
-                RemediateBadAutostartOd = RemediateBadAutostartRt = scg;
-                RemediateRebootOd = RemediateRebootRt = scg;
+                bool persistent = RemovePersistentAtReboot;
+                RemediatePersistenceOd = RemediatePersistenceRt = persistent;
+                RemediateHostsOd = RemediateHostsRt = persistent;
+                RemediateBrowserOd = RemediateBrowserRt = persistent;
+                RemediateBadAutostartOd = RemediateBadAutostartRt = persistent;
+                RemediateRebootOd = RemediateRebootRt = persistent;
             }
             if (Version < 23)
             {
@@ -765,7 +765,7 @@ namespace BrateLin.Engine
             if (mode == "thorough") return true;           
             IList<string> list = mode == "custom" ? OdIncludeExts : SmartModeExtensions;
             if (list == null || list.Count == 0) return true;
-            string ext = System.IO.Path.GetExtension(path);
+            string ext = Path.GetExtension(path);
             if (string.IsNullOrEmpty(ext)) return true;
             ext = ext.TrimStart('.').ToLowerInvariant();
             foreach (string e in list)
@@ -780,8 +780,8 @@ namespace BrateLin.Engine
             {
                 if (string.IsNullOrEmpty(ex)) continue;
                 if (string.Equals(ex, path, StringComparison.OrdinalIgnoreCase)) return true;
-                string evw = ex.TrimEnd('\\');
-                if (path.StartsWith(evw + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                string folder = ex.TrimEnd('\\');
+                if (path.StartsWith(folder + "\\", StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
@@ -819,7 +819,7 @@ namespace BrateLin.Engine
             var sb = new System.Text.StringBuilder("{\"scan_config\":{");
             if (stream > 0) sb.Append("\"stream_timeout\":").Append(stream).Append(',');
             if (global > 0) sb.Append("\"global_timeout\":").Append(global).Append(',');
-            if (extract > 0) sb.Append("\"max_extract_size\":").Append((long)extract * 1024L * 1024L).Append(',');
+            if (extract > 0) sb.Append("\"max_extract_size\":").Append(extract * 1024L * 1024L).Append(',');
             sb.Append("\"aggressive_memory_control\":").Append(lowMem ? "true" : "false").Append(',');
             sb.Append("\"options\":{");
             sb.Append("\"disable_unpacking\":").Append(archives ? "false" : "true");

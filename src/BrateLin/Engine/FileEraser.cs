@@ -25,8 +25,7 @@ namespace BrateLin.Engine
             {
                 try
                 {
-                    bool ok = MoveFileExW(path, null, MOVEFILE_DELAY_UNTIL_REBOOT);
-                    rebootNeeded = ok;
+                    rebootNeeded = MoveFileExW(path, null, MOVEFILE_DELAY_UNTIL_REBOOT);
                 }
                 catch { rebootNeeded = false; }
                 return false;

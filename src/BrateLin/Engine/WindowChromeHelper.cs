@@ -29,8 +29,7 @@ namespace BrateLin.Engine
             if (w == null) return;
             try
             {
-                var k = new WindowInteropHelper(w);
-                IntPtr hwnd = k.Handle;
+                IntPtr hwnd = new WindowInteropHelper(w).Handle;
                 if (hwnd == IntPtr.Zero) return;
                 ApplyChrome(hwnd, dark);
             }

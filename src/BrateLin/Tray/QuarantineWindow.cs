@@ -41,8 +41,8 @@ namespace BrateLin.Tray {
             int restored = 0;
             string err = null;
             foreach (var it in sel) {
-                if (_quarantine.Restore(it, s, out string e2)) restored++;
-                else err = e2;
+                if (_quarantine.Restore(it, s, out string error)) restored++;
+                else err = error;
             }
             Refresh();
             StatusText.Text = err == null
@@ -62,8 +62,8 @@ namespace BrateLin.Tray {
             int deleted = 0;
             string err = null;
             foreach (var it in sel) {
-                if (_quarantine.Delete(it, out string e2)) deleted++;
-                else err = e2;
+                if (_quarantine.Delete(it, out string error)) deleted++;
+                else err = error;
             }
             Refresh();
             StatusText.Text = err == null

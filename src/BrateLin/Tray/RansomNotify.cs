@@ -291,9 +291,9 @@ namespace BrateLin.Tray {
                     try {
                         using (var runOnce = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(
                                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce")) {
-                            string jalmeTo = System.IO.Path.Combine(@"C:\Program Files\VALNOREL", "CALRITRO.exe");
-                            if (System.IO.File.Exists(jalmeTo))
-                                runOnce?.SetValue("MisaTro-BootScan", "\"" + jalmeTo + "\" --boot-scan-console");
+                            string appExe = System.IO.Path.Combine(@"C:\Program Files\VALNOREL", "CALRITRO.exe");
+                            if (System.IO.File.Exists(appExe))
+                                runOnce?.SetValue("MisaTro-BootScan", "\"" + appExe + "\" --boot-scan-console");
                         }
                     } catch { }
                 }

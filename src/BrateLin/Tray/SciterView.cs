@@ -278,8 +278,7 @@ namespace BrateLin.Tray
 
                     // Run the bridge call off the engine thread, then hand the
                     // body back with SciterDataReadyAsync.
-                    var captured = uri;
-                    System.Threading.ThreadPool.QueueUserWorkItem(_ => RunBridgeCall(captured, requestId, targetHwnd));
+                    System.Threading.ThreadPool.QueueUserWorkItem(_ => RunBridgeCall(uri, requestId, targetHwnd));
                     return LOAD_DELAYED;
                 }
                 catch { return LOAD_OK; }
