@@ -90,7 +90,7 @@ namespace BrateLin.Engine
                     // The cursor moves before any filter, so every continue below still advances.
                     // A zero RegionSize steps 0x1000 bytes instead, so the loop cannot stall on
                     // one address.
-                    long next = mbi.BaseAddress.ToInt64() + (size > 0 ? size : (long)0x1000);
+                    long next = mbi.BaseAddress.ToInt64() + (size > 0 ? size : 0x1000);
                     if (next <= addr.ToInt64()) break; // safety: no forward progress
                     addr = new IntPtr(next);
 

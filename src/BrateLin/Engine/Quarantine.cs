@@ -92,7 +92,7 @@ namespace BrateLin.Engine
                 catch (IOException) { locked = true; data = VolumeShadowCopy.TryReadViaShadow(path); }
                 if (data != null)
                 {
-                    Mask_(data);
+                    ApplyMask(data);
                     File.WriteAllBytes(VaultPath(id), data);
                     vault = VaultPath(id);
                     lock (_lock)
@@ -123,7 +123,7 @@ namespace BrateLin.Engine
             try
             {
                 byte[] data = File.ReadAllBytes(VaultPath(item.Id));
-                Mask_(data);
+                ApplyMask(data);
                 string dir = Path.GetDirectoryName(item.OriginalPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 File.WriteAllBytes(item.OriginalPath, data);
@@ -171,7 +171,7 @@ namespace BrateLin.Engine
             }
         }
 
-        private static void Mask_(byte[] data)
+        private static void ApplyMask(byte[] data)
         {
             for (int i = 0; i < data.Length; i++) data[i] ^= Mask;
         }

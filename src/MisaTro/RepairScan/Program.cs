@@ -475,7 +475,7 @@ namespace MisaTro.RepairScan
                                   (backing != null ? "  " + backing : ""));
                 Log("[mem] " + threat + " -> pid " + pid + " " + (backing ?? procName));
                 // Injected code has no file of its own, so the host is killed by pid.
-                try { string ka; if (BrateLin.Engine.ProcessKiller.KillByPid(pid, out ka)) _killed++; } catch { }
+                try { string info; if (BrateLin.Engine.ProcessKiller.KillByPid(pid, out info)) _killed++; } catch { }
                 // No file result exists here, so the category is derived from the threat name
                 // alone.
                 var mcat = BrateLin.Engine.Detections.Category(threat);
