@@ -77,7 +77,7 @@ namespace BrateLin.WebProtect
                 if (string.IsNullOrEmpty(sha)) continue;
                 string listPath = Path.Combine(_listDir, cat + ".txt");
                 string localHash;
-                // A list that cannot be read now skips only its own category.
+                // A list that cannot be read skips only its own category.
                 try { localHash = File.Exists(listPath) ? Sha256File(listPath) : ""; } catch { continue; }
                 // Manifest hashes may be upper or lower case; Sha256File always yields lowercase
                 // hex, so the compare ignores case. A missing local file hashes as "", which never

@@ -176,14 +176,13 @@ public sealed class DnsProxy
             try
             {
                 var remote = new IPEndPoint(System.Net.IPAddress.Any, 0);
-                // req and clientCopy are fresh per iteration, so each queued closure captures its
+                // req and remote are fresh per iteration, so each queued closure captures its
                 // own request and sender.
                 byte[] req = listener.Receive(ref remote);
                 Interlocked.Increment(ref Queries);
-                var clientCopy = remote;
                 // hand off to a pool thread: the cloud-filter check does a blocking call, and the
                 // upstream forward waits for replies — neither may stall the whole loop
-                ThreadPool.QueueUserWorkItem(delegate { Handle(req, clientCopy, listener); });
+                ThreadPool.QueueUserWorkItem(delegate { Handle(req, remote, listener); });
             }
             catch (SocketException) { if (!_running) break; }
             catch (ObjectDisposedException) { break; }
@@ -364,9 +363,9 @@ public sealed class DnsProxy
             string name = DnsPacket.TryReadFirstQName(req, req.Length);
             if (name != null && IsInternalName(name))
             {
-                var r0 = QueryOnce(_upstream, req, 2500); // device DNS only, 2.5s timeout
-                if (r0 != null && (r0.Resp[2] & 0x02) != 0) return QueryTcp(_upstream, req, 2500) ?? r0.Resp; // truncated: over TCP
-                return r0 != null ? r0.Resp : null;       // null drops the client
+                var answer = QueryOnce(_upstream, req, 2500); // device DNS only, 2.5s timeout
+                if (answer != null && (answer.Resp[2] & 0x02) != 0) return QueryTcp(_upstream, req, 2500) ?? answer.Resp; // truncated: over TCP
+                return answer != null ? answer.Resp : null;       // null drops the client
             }
             if (name != null && SafeSearchEnabled)
             {
@@ -425,14 +424,14 @@ public sealed class DnsProxy
         {
             // Cached answers are rechecked against the blocklist so an entry stored before a list
             // change still gets blocked.
-            byte[] rblk0 = CnameNxIfBlocked(hit.Response, req);
-            if (rblk0 != null) { return rblk0; }   // cached answer CNAMEs onto a blocked domain → NXDOMAIN now too
+            byte[] blocked = CnameNxIfBlocked(hit.Response, req);
+            if (blocked != null) { return blocked; }   // cached answer CNAMEs onto a blocked domain → NXDOMAIN now too
             Interlocked.Increment(ref CacheHits); return hit.Response;
         }
         byte[] raced = RaceInline(req, key);
         // A truncated UDP answer (TC bit) is asked again over TCP, as the client itself did.
         if (raced != null && (raced[2] & 0x02) != 0) raced = QueryTcp(_upstream, req, 2500) ?? raced;
-        if (raced != null) { byte[] rblk = CnameNxIfBlocked(raced, req); return rblk != null ? rblk : raced; }
+        if (raced != null) { byte[] blocked = CnameNxIfBlocked(raced, req); return blocked != null ? blocked : raced; }
         CacheEntry stale;
         // Stale replies are returned without the CNAME recheck.
         if (key != null && _answerCache.TryGetValue(key, out stale) && DateTime.UtcNow - stale.StoredUtc <= MaxStale)

@@ -230,18 +230,17 @@ namespace BrateLin.WebProtect
             Console.WriteLine("[HINT ] Test: nslookup doubleclick.net 127.0.0.1");
             Console.ResetColor();
 
-            var pr = proxy; // capture for closure
             Console.CancelKeyPress += (s, e) =>
             {
                 // Cancelling the default termination lets the counters print and Stop run before
                 // Environment.Exit(0) ends the process.
                 e.Cancel = true;
-                Console.WriteLine(); Console.WriteLine("[EXIT] Q=" + pr.Queries + "  Blocked=" + pr.Blocked + "  Forwarded=" + pr.Forwarded);
-                pr.Stop(); Environment.Exit(0);
+                Console.WriteLine(); Console.WriteLine("[EXIT] Q=" + proxy.Queries + "  Blocked=" + proxy.Blocked + "  Forwarded=" + proxy.Forwarded);
+                proxy.Stop(); Environment.Exit(0);
             };
 
             var title = new System.Threading.Timer(_ =>
-                Console.Title = "SurfGuardDns  |  Q=" + pr.Queries + "  blocked=" + pr.Blocked + "  fwd=" + pr.Forwarded,
+                Console.Title = "SurfGuardDns  |  Q=" + proxy.Queries + "  blocked=" + proxy.Blocked + "  fwd=" + proxy.Forwarded,
                 null, 0, 1000);
             // The main thread parks forever; the process ends only through Environment.Exit in the
             // Ctrl+C handler or after a failed bind.

@@ -20,7 +20,7 @@ namespace BrateLin.WebProtect
     // automatically.
     public sealed class SurfGuardService : ServiceBase
     {
-        public const string ServiceName_ = "SoldaVikProtect";
+        public const string InstalledServiceName = "SoldaVikProtect";
 
         private DnsProxy _proxy;
         private Timer _watch;
@@ -80,14 +80,14 @@ namespace BrateLin.WebProtect
                         string cur = null;
                         // If the current name cannot be read, cur stays null and the rename is
                         // attempted anyway.
-                        try { using (var sc = new ServiceController(ServiceName_)) { cur = sc.DisplayName; } } catch { }
+                        try { using (var sc = new ServiceController(InstalledServiceName)) { cur = sc.DisplayName; } } catch { }
                         if (string.Equals(cur, "TQWG",
                                           StringComparison.Ordinal)) return;
                         IntPtr scm = OpenSCManager(null, null, SC_MANAGER_CONNECT);
                         if (scm == IntPtr.Zero) { Log("[rename] OpenSCManager failed err=" + Marshal.GetLastWin32Error()); return; }
                         try
                         {
-                            IntPtr svc = OpenService(scm, ServiceName_,
+                            IntPtr svc = OpenService(scm, InstalledServiceName,
                                 SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
                             if (svc == IntPtr.Zero) { Log("[rename] OpenService failed err=" + Marshal.GetLastWin32Error()); return; }
                             try
@@ -152,7 +152,7 @@ namespace BrateLin.WebProtect
 
         public SurfGuardService()
         {
-            ServiceName = ServiceName_;
+            ServiceName = InstalledServiceName;
             CanStop = true;
             CanShutdown = true;
         }
@@ -260,12 +260,12 @@ namespace BrateLin.WebProtect
                         Log("[reload] config changed — rebuilding filter");
                         try { _proxy.Stop(); } catch { }
                         _proxy = null;
-                        DnsProxy p2;
+                        DnsProxy rebuilt;
                         // The adapters keep pointing at loopback across a successful rebuild; only
                         // the listener is replaced.
-                        if (BootstrapFromBaseDir(_dataDir, out p2))
+                        if (BootstrapFromBaseDir(_dataDir, out rebuilt))
                         {
-                            _proxy = p2;
+                            _proxy = rebuilt;
                             // The DNS cache is flushed so answers cached under the old categories
                             // or upstream are not served after the new filter applies.
                             FlushDns();
@@ -598,8 +598,8 @@ namespace BrateLin.WebProtect
             int ccount; matcher.Counts.TryGetValue("custom", out ccount);
             if (ccount > 0) Log("[INIT] custom-block " + ccount + " domains");
             matcher.LoadCategory("security", Path.Combine(baseDir, "blocklists", "doh.txt"));
-            int n3; matcher.Counts.TryGetValue("security", out n3);
-            if (n3 > 0) Log("[INIT] doh-block " + n3 + " resolvers");
+            int dohCount; matcher.Counts.TryGetValue("security", out dohCount);
+            if (dohCount > 0) Log("[INIT] doh-block " + dohCount + " resolvers");
 
             // The allowlist loads after every block category, so the full block set is in place
             // when it is read.
